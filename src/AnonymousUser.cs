@@ -57,7 +57,7 @@ namespace BootStrapper
 			{
 				return ErrorCodes.FUNCTION_NOT_CALLED;
 			}
-			else if (OperatingSystemInfo.GetOSType() >= OSType.WIN10_INT)
+			else if (OperatingSystemInfo.GetOSType() >= OS.WIN10_INT)
 			{
 				return ErrorCodes.FUNCTION_NOT_CALLED;
 			}

@@ -1,0 +1,159 @@
+// Stand-in for the host framework BSFrame: the facts about Windows, IIS, IE and MDAC, read from
+// the registry where Windows keeps them.
+using System;
+using Microsoft.Win32;
+
+namespace BSFrame
+{
+	public class OperatingSystemInfo
+	{
+		private const string CurrentVersionKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+		private const string ProductOptionsKey = @"SYSTEM\CurrentControlSet\Control\ProductOptions";
+		private const string InetStpKey = @"SOFTWARE\Microsoft\InetStp";
+
+		public readonly string Version;
+		public readonly string CSDVersion;
+		public readonly string ProductType;
+		public readonly uint SuiteMask;
+		public readonly uint OperatingSystemSKU;
+
+		private OperatingSystemInfo()
+		{
+			Version = ReadString(CurrentVersionKey, "CurrentVersion");
+			CSDVersion = ReadString(CurrentVersionKey, "CSDVersion");
+			ProductType = ReadString(ProductOptionsKey, "ProductType");
+
+			string[] suites = ReadValue(ProductOptionsKey, "ProductSuite") as string[] ?? new string[0];
+			foreach (string suite in suites)
+			{
+				switch (suite)
+				{
+					case "Small Business": SuiteMask |= 0x0001; break;
+					case "Small Business(Restricted)": SuiteMask |= 0x0020; break;
+					case "DataCenter": SuiteMask |= 0x0080; break;
+					case "Personal": SuiteMask |= 0x0200; break;
+					case "Blade": SuiteMask |= 0x0400; break;
+					case "Storage Server": SuiteMask |= 0x2000; break;
+					case "Compute Server": SuiteMask |= 0x4000; break;
+					case "WH Server": SuiteMask |= 0x8000; break;
+				}
+			}
+
+			switch (ReadString(CurrentVersionKey, "EditionID"))
+			{
+				case "ServerDatacenterCore": OperatingSystemSKU = 12; break;
+				case "ServerStandardCore": OperatingSystemSKU = 13; break;
+				case "ServerEnterpriseCore": OperatingSystemSKU = 14; break;
+				case "ServerMediumBusinessManagement": OperatingSystemSKU = 30; break;
+				case "ServerMediumBusinessSecurity": OperatingSystemSKU = 31; break;
+				case "ServerMediumBusinessMessaging": OperatingSystemSKU = 32; break;
+			}
+		}
+
+		/// <summary>
+		/// The facts as the registry holds them now.
+		/// </summary>
+		public static OperatingSystemInfo GetInstance()
+		{
+			return new OperatingSystemInfo();
+		}
+
+		private static object ReadValue(string key, string name)
+		{
+			using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(key))
+			{
+				return regKey == null ? null : regKey.GetValue(name);
+			}
+		}
+
+		private static string ReadString(string key, string name)
+		{
+			object value = ReadValue(key, name);
+			return value == null ? string.Empty : value.ToString();
+		}
+
+		public bool IsDomainController()
+		{
+			return ProductType == "LanmanNT";
+		}
+
+		public static OS GetOSType()
+		{
+			OperatingSystemInfo info = GetInstance();
+			Version version;
+			if (!System.Version.TryParse(info.Version, out version))
+				return OS.OlderThanXP;
+			bool desktop = info.ProductType == "WinNT";
+			int number = version.Major * 10 + version.Minor;
+
+			if (number >= 100)
+				return OS.WIN10_INT;
+			if (number >= 62)
+				return desktop ? OS.WinDesk_Win8 : OS.WinServ_Win2012;
+			if (number == 61)
+				return desktop ? OS.WinDesk_Win7 : OS.WinServ_Win2008x64;
+			if (number == 60 && desktop)
+				return GetOSServicePack() >= ServicePack.ServicePack1 ? OS.WINDOWS_VISTASP1 : OS.WinDesk_Vista;
+			if (number == 60)
+				return Is64BitWindows() ? OS.WinServ_Win2008x64 : OS.WinServ_Win2008;
+			if (number == 52)
+				return desktop ? OS.WinDesk_WinXP : OS.WinServ_Win2003;
+			if (number == 51)
+				return OS.WinDesk_WinXP;
+			return OS.OlderThanXP;
+		}
+
+		/// <summary>
+		/// The service pack number in CSDVersion ("Service Pack 2"); none is 0.
+		/// </summary>
+		public static ServicePack GetOSServicePack()
+		{
+			string digits = new string(Array.FindAll(GetInstance().CSDVersion.ToCharArray(), char.IsDigit));
+			return digits.Length == 0 ? ServicePack.None : (ServicePack)int.Parse(digits);
+		}
+
+		public static bool Is64BitWindows()
+		{
+			return Environment.Is64BitOperatingSystem;
+		}
+
+		public static IISVer GetIISVersion()
+		{
+			object major = ReadValue(InetStpKey, "MajorVersion");
+			return major == null ? IISVer.NOT_INSTALLED : (IISVer)Convert.ToInt32(major);
+		}
+
+		/// <summary>
+		/// The IIS 6 metabase compatibility of IIS 7 and later is installed.
+		/// </summary>
+		public static bool ValidateIIS7MetabaseAccess()
+		{
+			object metabase = ReadValue(InetStpKey + @"\Components", "Metabase");
+			return metabase != null && Convert.ToInt32(metabase) == 1;
+		}
+
+		public static bool IsIISValidVersion()
+		{
+			return GetIISVersion() >= IISVer.IIS5;
+		}
+
+		public static string GetIEVersion()
+		{
+			string version = ReadString(@"SOFTWARE\Microsoft\Internet Explorer", "svcVersion");
+			return version != string.Empty ? version : ReadString(@"SOFTWARE\Microsoft\Internet Explorer", "Version");
+		}
+
+		public static string GetMDACVersion()
+		{
+			return ReadString(@"SOFTWARE\Microsoft\DataAccess", "FullInstallVer");
+		}
+
+		public override string ToString()
+		{
+			return string.Format("OS {0} (version {1}, {2}, {3}, suite mask 0x{4:X}, SKU {5}, {6}); IIS {7}; IE {8}; MDAC {9}",
+				GetOSType(), Version, CSDVersion == string.Empty ? "no service pack" : CSDVersion, ProductType,
+				SuiteMask, OperatingSystemSKU, Is64BitWindows() ? "64-bit" : "32-bit",
+				GetIISVersion(), GetIEVersion(), GetMDACVersion());
+		}
+	}
+}
