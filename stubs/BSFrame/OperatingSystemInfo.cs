@@ -153,7 +153,8 @@ namespace BSFrame
 			return string.Format("OS {0} (version {1}, {2}, {3}, suite mask 0x{4:X}, SKU {5}, {6}); IIS {7}; IE {8}; MDAC {9}",
 				GetOSType(), Version, CSDVersion == string.Empty ? "no service pack" : CSDVersion, ProductType,
 				SuiteMask, OperatingSystemSKU, Is64BitWindows() ? "64-bit" : "32-bit",
-				GetIISVersion(), GetIEVersion(), GetMDACVersion());
+				GetIISVersion() == IISVer.NOT_INSTALLED ? "not installed" : ((int)GetIISVersion()).ToString(),
+				GetIEVersion(), GetMDACVersion());
 		}
 	}
 }

@@ -39,11 +39,14 @@ namespace BSFrame
 		}
 
 		/// <summary>
-		/// The framework's text for a value, such as a result code; the value's name when it has none.
+		/// The framework's text for a value; an enum value's text is named after its type and number
+		/// (ErrorCodes_0), since names that mean the same share one value. The value's name when
+		/// there is no text.
 		/// </summary>
 		public static string ConvertObjectToResString(object value)
 		{
-			return ResourceFile.GetString(value.ToString()) ?? value.ToString();
+			string name = value is Enum ? value.GetType().Name + "_" + Convert.ToInt32(value) : value.ToString();
+			return ResourceFile.GetString(name) ?? value.ToString();
 		}
 	}
 }
