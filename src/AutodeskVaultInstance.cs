@@ -585,6 +585,7 @@ namespace BootStrapper
 
 					// check if an old vault without a KVM is installed
 					bool vaultInstalled = false;
+					bool vaultdbFilesOfOldInstallationFound = false;
 					// An existing "Vault" database overrides the message set for master files
 					// above; the Vault file search is then skipped.
 					if (SQLUtil.IsDBNameInTheList(databases, "Vault"))
@@ -598,7 +599,6 @@ namespace BootStrapper
 					else
 					{
 						// in an old installation without a KVM there should not be any Vault DBfile
-						bool vaultdbFilesOfOldInstallationFound = false;
 						string mdfVaultFileName = string.Empty;
 						string ldfVaultFileName = string.Empty;
 						if (SQLUtil.FileExistsInDBServerDataDirectory("Vault.mdf", ref mdfVaultFileName) ||

@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Resources;
+using Microsoft.Web.Administration;
 
 namespace BSFrame
 {
@@ -27,6 +28,18 @@ namespace BSFrame
 		public static bool PassiveMode()
 		{
 			return Arguments.Instance.GetValue("SETUP", "PASSIVE").ToLower() == "yes";
+		}
+
+		/// <summary>
+		/// The IIS web site of that name exists and is started.
+		/// </summary>
+		public static bool CheckIISWebSiteEnabledByName(string name)
+		{
+			using (ServerManager serverManager = new ServerManager())
+			{
+				Site site = serverManager.Sites[name];
+				return site != null && site.State == ObjectState.Started;
+			}
 		}
 
 		/// <summary>

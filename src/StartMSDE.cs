@@ -1,20 +1,21 @@
+using System.Diagnostics;
 using BSFrame;
 
 namespace BootStrapper
 {
 	/// <summary>
-	/// Summary description for InstallStartMSDE.
+	/// Starts the database engine service after MSDE.Check or SQL2005EXPRESS.Check decided to install it.
 	/// </summary>
-	public class InstallStartMSDE:BSInstall
+	public class StartMSDE:BSInstall
 	{
 		//Constructor
-		public InstallStartMSDE(string displayname)
+		public StartMSDE(string displayname)
 		{
-			this.Command = Utility.Arguments.GetValue(IniUtil.MSDESECTION, "MSDESTART" );
+			this.Command = Arguments.Instance.GetValue("MSDE", "MSDESTART" );
 			// The service name is MSSQL$ plus the instance name, for example MSSQL$AUTODESKVAULT.
-			this.Args = Utility.Arguments.GetValue(IniUtil.MSDESECTION, "MSDESTARTARGS" ) + " MSSQL$" + InstallMSDE.GetInstanceName() ;
+			this.Args = Arguments.Instance.GetValue("MSDE", "MSDESTARTARGS" ) + " MSSQL$" + MSDE.GetInstanceName() ;
 			this.DisplayName = displayname;
-			this.Minimized = true;
+			this.ProcWndStyle = ProcessWindowStyle.Minimized;
 
 		} //End Constructor
 
@@ -22,7 +23,7 @@ namespace BootStrapper
 		/// Static to determine wether or not we should attempt to start MSDE
 		/// This is a class variable so static... can be referenced from other classes
 		/// </summary>
-		public static bool StartMSDE
+		public static bool StartProperty
 		{
 			get{ return m_Run;}
 			set{ m_Run = value;}
@@ -38,10 +39,10 @@ namespace BootStrapper
 		} //End Check
 
 		/// <summary>
-		/// Defaults to false and is set only by InstallMSDE.Check, so the start task runs only
+		/// Defaults to false and is set only by MSDE.Check and SQL2005EXPRESS.Check, so the start task runs only
 		/// after this process has decided to install the engine.
 		/// </summary>
 		static private bool m_Run = false;
 
-	} //End Class InstallStartMSDE
+	} //End Class StartMSDE
 } //End Namespace BootStrapper
