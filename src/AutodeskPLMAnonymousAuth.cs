@@ -121,10 +121,10 @@ namespace BootStrapper
                             }
                     }//end foreach
 
-                    // When the user is not found, Result keeps the SUCCESS set at the start, so
-                    // only Message reports the missing user.
+                    // A user who is not found fails the check, as a disabled one does.
                     if (!userFound)
                     {
+                        Result = ErrorCodes.INSTALL_FAILED;
                         Message = string.Format(Resources.GetString("CheckAnonymousUserNotFound_Message"), paramUserName);
                     }
 

@@ -31,10 +31,10 @@ namespace BootStrapper
             if ((autodeskVDir == null) || (autodeskVDir.Length == 0))
                 autodeskVDir = "AutodeskDM";
             string testFileName = "/Services/KnowledgeVaultService.asmx";
-            string url = string.Format(@"http://localhost:{0}/{1}{2}", Arguments.Instance.GetValue(String.Empty, "IISWEBSITEID"), autodeskVDir, testFileName);
+            string url = string.Format(@"http://localhost:{0}/{1}{2}", Arguments.Instance.GetValue(String.Empty, "IISPORTNUMBER"), autodeskVDir, testFileName);
 
             IISVer ver = OperatingSystemInfo.GetIISVersion();
-            // Servers older than IIS 6.0 keep the localhost URL built from the site ID; newer ones
+            // Servers older than IIS 6.0 keep the localhost URL built from the port; newer ones
             // are probed by machine name with a scheme chosen from the SSL setting.
             if (ver >= IISVer.IIS60)
             {

@@ -32,8 +32,8 @@ using System;
                 foreach (string strPatch in arrAcadPatches){
                     string[] kv = strPatch.Split('#');
                     // On return, ptrValueLength holds the version string length, which the next
-                    // line reads. It is not reset per product, so a long first value caps the
-                    // buffer size given to later calls.
+                    // line reads, so each product is given the full buffer length again.
+                    ptrValueLength = new IntPtr(valueLength);
                     if (MsiWrapper.MsiGetProductInfo(kv[0], property, ptrValue, ref ptrValueLength) == MsiWrapper.MsiError.ERROR_SUCCESS){
                         nLength = ptrValueLength.ToInt32();
                         strValue = Marshal.PtrToStringAnsi(ptrValue, nLength);

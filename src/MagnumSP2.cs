@@ -31,8 +31,9 @@ using System;
                 string[] arrAcadPatches = Arguments.Instance.GetValue("BOOTSTRAP", "MAGNUM_PATCH").Split(';');
                 foreach (string strPatch in arrAcadPatches){
                     string[] kv = strPatch.Split('#');
-                    // ptrValueLength is overwritten with the returned length and is reused for
-                    // later entries.
+                    // ptrValueLength is overwritten with the returned length, so each entry is
+                    // given the full buffer length again.
+                    ptrValueLength = new IntPtr(valueLength);
                     if (MsiWrapper.MsiGetProductInfo(kv[0], property, ptrValue, ref ptrValueLength) == MsiWrapper.MsiError.ERROR_SUCCESS){
                         nLength = ptrValueLength.ToInt32();
                         strValue = Marshal.PtrToStringAnsi(ptrValue, nLength);

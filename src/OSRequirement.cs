@@ -93,13 +93,12 @@ namespace BootStrapper
 
             bool bIs2008Essential = false;
 
-            uint suiteMask = OperatingSystemInfo.GetInstance().SuiteMask;
+            uint sku = OperatingSystemInfo.GetInstance().OperatingSystemSKU;
 
-            // Compares the whole suite mask for equality with 30, 31 or 32, so a mask carrying any
-            // extra bit will not match here.
-            if ((suiteMask == 30) ||
-                (suiteMask == 31) ||
-                (suiteMask == 32))
+            // The Essential Business Server editions are the product numbers 30, 31 and 32.
+            if ((sku == 30) ||
+                (sku == 31) ||
+                (sku == 32))
             {
                 bIs2008Essential = true;
             }

@@ -29,6 +29,10 @@ namespace BSFrame
 				switch (suite)
 				{
 					case "Small Business": SuiteMask |= 0x0001; break;
+					case "Enterprise": SuiteMask |= 0x0002; break;
+					case "BackOffice": SuiteMask |= 0x0004; break;
+					case "CommunicationServer": SuiteMask |= 0x0008; break;
+					case "Terminal Server": SuiteMask |= 0x0010; break;
 					case "Small Business(Restricted)": SuiteMask |= 0x0020; break;
 					case "DataCenter": SuiteMask |= 0x0080; break;
 					case "Personal": SuiteMask |= 0x0200; break;
