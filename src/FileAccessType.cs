@@ -1,0 +1,27 @@
+using System;
+
+namespace BootStrapper
+{
+	/// <summary>
+	/// The Windows file access rights (winnt.h) held in an ACE's 32-bit access mask. The type is
+	/// uint because the mask is a DWORD and GENERIC_READ is its top bit.
+	/// </summary>
+	[Flags]
+	public enum FileAccessType : uint
+	{
+		FILE_READ_DATA = 0x00000001,
+		FILE_WRITE_DATA = 0x00000002,
+		FILE_APPEND_DATA = 0x00000004,
+		FILE_READ_EA = 0x00000008,
+		FILE_WRITE_EA = 0x00000010,
+		FILE_EXECUTE = 0x00000020,
+		FILE_READ_ATTRIBUTES = 0x00000080,
+		FILE_WRITE_ATTRIBUTES = 0x00000100,
+		READ_CONTROL = 0x00020000,
+		SYNCHRONIZE = 0x00100000,
+		GENERIC_EXECUTE = 0x20000000,
+		GENERIC_READ = 0x80000000,
+		// STANDARD_RIGHTS_READ (= READ_CONTROL) | FILE_READ_DATA | FILE_READ_ATTRIBUTES | FILE_READ_EA | SYNCHRONIZE
+		FILE_GENERIC_READ = READ_CONTROL | FILE_READ_DATA | FILE_READ_ATTRIBUTES | FILE_READ_EA | SYNCHRONIZE
+	}
+}
