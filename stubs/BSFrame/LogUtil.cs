@@ -74,7 +74,7 @@ namespace BSFrame
 		public void WriteMessage(string message)
 		{
 			text.AppendLine(message);
-			if (fileName == null)
+			if (fileName == null || Path.GetDirectoryName(fileName) != LogFolder)
 				fileName = Utility.CreateLogFileName("Setup_");
 			File.AppendAllText(fileName, message + Environment.NewLine);
 		}
