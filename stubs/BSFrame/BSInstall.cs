@@ -58,7 +58,8 @@ namespace BSFrame
 		}
 
 		/// <summary>
-		/// Runs Command with Args as the host does and waits for it; exit code 0 is success.
+		/// Runs Command with Args as the host does and waits for it; exit code 0 is success, and a
+		/// command that cannot be started fails.
 		/// </summary>
 		public ErrorCodes Install()
 		{
@@ -70,11 +71,19 @@ namespace BSFrame
 			ProcessStartInfo startInfo = new ProcessStartInfo(Command, Args);
 			startInfo.UseShellExecute = false;
 			startInfo.WindowStyle = ProcWndStyle;
-			using (Process process = Process.Start(startInfo))
+			try
 			{
-				process.WaitForExit();
-				LogUtil.Instance.WriteMessage(DisplayName + ": exit code " + process.ExitCode);
-				return process.ExitCode == 0 ? ErrorCodes.SUCCESS : ErrorCodes.INSTALL_FAILED;
+				using (Process process = Process.Start(startInfo))
+				{
+					process.WaitForExit();
+					LogUtil.Instance.WriteMessage(DisplayName + ": exit code " + process.ExitCode);
+					return process.ExitCode == 0 ? ErrorCodes.SUCCESS : ErrorCodes.INSTALL_FAILED;
+				}
+			}
+			catch (System.ComponentModel.Win32Exception ex)
+			{
+				LogUtil.Instance.WriteMessage(new ErrorLogItem(ex));
+				return ErrorCodes.INSTALL_FAILED;
 			}
 		}
 	}
