@@ -1,9 +1,4 @@
 using System;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using BSFrame;
 using Xunit;
 
@@ -118,10 +113,7 @@ namespace BootStrapper.Tests
 		[InlineData(6, ErrorCodes.FUNCTION_NOT_CALLED)]
 		public void ScanportPassesAClosedPortBelowIis6(int iis, ErrorCodes expected)
 		{
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			Ini("IISPORTNUMBER=" + ((IPEndPoint)listener.LocalEndpoint).Port);
-			listener.Stop();
+			Ini("IISPORTNUMBER=" + Listener.FreePort());
 			if (iis != 0)
 				Iis(iis);
 			Assert.Equal(expected, new Scanport().Execute());
@@ -132,40 +124,13 @@ namespace BootStrapper.Tests
 		[InlineData("Microsoft-IIS/5.0", ErrorCodes.ERROR_INSTALL_FAILURE)]
 		public void ScanportAsksTheServerOnAnOpenPort(string server, ErrorCodes expected)
 		{
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			Thread answer = new Thread(() =>
+			Scanport check;
+			using (Listener web = new Listener(0, request => Listener.Response("404 Not Found", server, "text/html", string.Empty)))
 			{
-				try
-				{
-					while (true)
-					{
-						using (TcpClient client = listener.AcceptTcpClient())
-						{
-							NetworkStream stream = client.GetStream();
-							StreamReader reader = new StreamReader(stream);
-							string line = reader.ReadLine();
-							if (line == null)
-								continue;
-							while (line != string.Empty)
-								line = reader.ReadLine();
-							byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\nServer: " + server +
-								"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-							stream.Write(reply, 0, reply.Length);
-						}
-					}
-				}
-				catch (Exception)
-				{
-				}
-			});
-			answer.IsBackground = true;
-			answer.Start();
-			Ini("IISPORTNUMBER=" + ((IPEndPoint)listener.LocalEndpoint).Port);
-
-			Scanport check = new Scanport();
-			Assert.Equal(expected, check.Execute());
-			listener.Stop();
+				Ini("IISPORTNUMBER=" + web.Port);
+				check = new Scanport();
+				Assert.Equal(expected, check.Execute());
+			}
 			Assert.Contains("Server=" + server, check.Log.Information);
 			Assert.Equal(expected == ErrorCodes.SUCCESS ? string.Empty : Resources.GetString("CheckScanportOtherWS_Message"), check.Message);
 		}

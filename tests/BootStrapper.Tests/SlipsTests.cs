@@ -1,8 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
 using BSFrame;
 using Xunit;
 
@@ -16,27 +12,15 @@ namespace BootStrapper.Tests
 		[Fact]
 		public void AutodeskPLMWebServiceOnIis5AsksTheSitePort()
 		{
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			Task answer = Task.Run(() =>
+			using (Listener web = new Listener(0, request => Listener.Response("200 OK", "Microsoft-IIS/5.0", "text/html", "<html></html>")))
 			{
-				using (TcpClient client = listener.AcceptTcpClient())
-				{
-					NetworkStream stream = client.GetStream();
-					stream.Read(new byte[4096], 0, 4096);
-					byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-					stream.Write(reply, 0, reply.Length);
-				}
-			});
-			Iis(5);
-			Ini("IISWEBSITEID=1\nIISPORTNUMBER=" + port);
+				Iis(5);
+				Ini("IISWEBSITEID=1\nIISPORTNUMBER=" + web.Port);
 
-			AutodeskPLMWebService check = new AutodeskPLMWebService();
-			Assert.Equal(ErrorCodes.SUCCESS, check.Execute());
-			Assert.Contains("StatusCode=OK", check.Log.Information);
-			answer.Wait(5000);
-			listener.Stop();
+				AutodeskPLMWebService check = new AutodeskPLMWebService();
+				Assert.Equal(ErrorCodes.SUCCESS, check.Execute());
+				Assert.Contains("StatusCode=OK", check.Log.Information);
+			}
 		}
 
 		[Theory]

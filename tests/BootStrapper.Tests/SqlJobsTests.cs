@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using BSFrame;
 using Xunit;
 
@@ -89,11 +87,7 @@ namespace BootStrapper.Tests
 		public void AutodeskVaultInstanceFailsWhenTheRemoteServerCannotBeReached()
 		{
 			// A remote default instance at a free port: refused (SqlClient retries for ~5 s).
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			Ini("REMOTESQL=1\nSQLSERVERNAME=127.0.0.1," + port + "\n[MSDE]\nEDM_MSDE_INSTANCENAME=MSSQLSERVER\nSQLUSER=sa\nSQLPASSWORD=pw");
+			Ini("REMOTESQL=1\nSQLSERVERNAME=127.0.0.1," + Listener.FreePort() + "\n[MSDE]\nEDM_MSDE_INSTANCENAME=MSSQLSERVER\nSQLUSER=sa\nSQLPASSWORD=pw");
 			AutodeskVaultInstance check = new AutodeskVaultInstance();
 			Assert.Equal(ErrorCodes.FAILURE, check.Execute());
 			Assert.StartsWith("Could not connect to 127.0.0.1,", check.Message);
