@@ -20,10 +20,7 @@ namespace BSFrame
 
 		public static bool IsProductInstalled(string productCode)
 		{
-			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(UninstallKey + productCode))
-			{
-				return key != null;
-			}
+			return RegistryUtil.IsRegKeyExist(RegistryUtil.Root.LOCAL_MACHINE, UninstallKey + productCode);
 		}
 
 		/// <summary>

@@ -1,7 +1,6 @@
 // Stand-in for the host framework BSFrame: the facts about Windows, IIS, IE and MDAC, read from
 // the registry where Windows keeps them.
 using System;
-using Microsoft.Win32;
 
 namespace BSFrame
 {
@@ -19,11 +18,11 @@ namespace BSFrame
 
 		private OperatingSystemInfo()
 		{
-			Version = ReadString(CurrentVersionKey, "CurrentVersion");
-			CSDVersion = ReadString(CurrentVersionKey, "CSDVersion");
-			ProductType = ReadString(ProductOptionsKey, "ProductType");
+			Version = RegistryUtil.GetStringValue(RegistryUtil.Root.LOCAL_MACHINE, CurrentVersionKey, "CurrentVersion");
+			CSDVersion = RegistryUtil.GetStringValue(RegistryUtil.Root.LOCAL_MACHINE, CurrentVersionKey, "CSDVersion");
+			ProductType = RegistryUtil.GetStringValue(RegistryUtil.Root.LOCAL_MACHINE, ProductOptionsKey, "ProductType");
 
-			string[] suites = ReadValue(ProductOptionsKey, "ProductSuite") as string[] ?? new string[0];
+			string[] suites = RegistryUtil.GetValue(RegistryUtil.Root.LOCAL_MACHINE, ProductOptionsKey, "ProductSuite") as string[] ?? new string[0];
 			foreach (string suite in suites)
 			{
 				switch (suite)
@@ -43,7 +42,7 @@ namespace BSFrame
 				}
 			}
 
-			switch (ReadString(CurrentVersionKey, "EditionID"))
+			switch (RegistryUtil.GetStringValue(RegistryUtil.Root.LOCAL_MACHINE, CurrentVersionKey, "EditionID"))
 			{
 				case "ServerDatacenterCore": OperatingSystemSKU = 12; break;
 				case "ServerStandardCore": OperatingSystemSKU = 13; break;
@@ -60,20 +59,6 @@ namespace BSFrame
 		public static OperatingSystemInfo GetInstance()
 		{
 			return new OperatingSystemInfo();
-		}
-
-		private static object ReadValue(string key, string name)
-		{
-			using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(key))
-			{
-				return regKey == null ? null : regKey.GetValue(name);
-			}
-		}
-
-		private static string ReadString(string key, string name)
-		{
-			object value = ReadValue(key, name);
-			return value == null ? string.Empty : value.ToString();
 		}
 
 		public bool IsDomainController()
@@ -123,7 +108,7 @@ namespace BSFrame
 
 		public static IISVer GetIISVersion()
 		{
-			object major = ReadValue(InetStpKey, "MajorVersion");
+			object major = RegistryUtil.GetValue(RegistryUtil.Root.LOCAL_MACHINE, InetStpKey, "MajorVersion");
 			return major == null ? IISVer.NOT_INSTALLED : (IISVer)Convert.ToInt32(major);
 		}
 
@@ -132,7 +117,7 @@ namespace BSFrame
 		/// </summary>
 		public static bool ValidateIIS7MetabaseAccess()
 		{
-			object metabase = ReadValue(InetStpKey + @"\Components", "Metabase");
+			object metabase = RegistryUtil.GetValue(RegistryUtil.Root.LOCAL_MACHINE, InetStpKey + @"\Components", "Metabase");
 			return metabase != null && Convert.ToInt32(metabase) == 1;
 		}
 
@@ -143,13 +128,13 @@ namespace BSFrame
 
 		public static string GetIEVersion()
 		{
-			string version = ReadString(@"SOFTWARE\Microsoft\Internet Explorer", "svcVersion");
-			return version != string.Empty ? version : ReadString(@"SOFTWARE\Microsoft\Internet Explorer", "Version");
+			string version = RegistryUtil.GetStringValue(RegistryUtil.Root.LOCAL_MACHINE, @"SOFTWARE\Microsoft\Internet Explorer", "svcVersion");
+			return version != string.Empty ? version : RegistryUtil.GetStringValue(RegistryUtil.Root.LOCAL_MACHINE, @"SOFTWARE\Microsoft\Internet Explorer", "Version");
 		}
 
 		public static string GetMDACVersion()
 		{
-			return ReadString(@"SOFTWARE\Microsoft\DataAccess", "FullInstallVer");
+			return RegistryUtil.GetStringValue(RegistryUtil.Root.LOCAL_MACHINE, @"SOFTWARE\Microsoft\DataAccess", "FullInstallVer");
 		}
 
 		public override string ToString()
