@@ -399,6 +399,7 @@ namespace BootStrapper
 				// Only the first line is compared, so the static file must begin with exactly
 				// "Static File". The comparison is case-sensitive.
 				test = reader.ReadLine();
+				reader.Close();
 				
 				Log.Information += $"Successfully accessed static file via {(m_UseHTTPS ? "HTTPS" : "HTTP")}.\n";
 			}
@@ -486,6 +487,7 @@ namespace BootStrapper
 				// The test page is expected to return an empty body after trimming. Any text it
 				// returns is reported as the failure detail through the TempDirectory message.
 				test = reader.ReadToEnd();
+				reader.Close();
 
 				Log.Information += $"Successfully executed ASPX page via {(m_UseHTTPS ? "HTTPS" : "HTTP")}.\n";
 			}

@@ -156,6 +156,7 @@ namespace BootStrapper
 
                 //get the file name
                 string[] logfiles = Directory.GetFiles(Path.GetDirectoryName(logFilePath), Path.GetFileName(logFilePath));
+                Array.Sort(logfiles);
 
                 // With no matching log files nothing is copied and the check still succeeds.
                 if (logfiles.Length > 0)

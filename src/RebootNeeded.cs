@@ -121,7 +121,8 @@ namespace BootStrapper
                 Result = ErrorCodes.BS_CANCELLED_ERROR;
                 Message = Resources.GetString("PendingRebootNeeded_Message");
                 ToolTip = Resources.GetString("PendingRebootNeeded_ToolTip");
-                Log.Information += Resources.GetString("RESOLUTION_RebootNeeded");
+                Log.Information += String.Format(Resources.GetString("RESOLUTION_RebootNeeded"),
+                                            Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"));
             }
             else if (IsRebootNeeded())
             {

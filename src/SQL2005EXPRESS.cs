@@ -18,16 +18,14 @@ namespace BootStrapper
 
 			if (AutodeskVaultInstance.IsLocalAutodeskVaultInstanceFound())
 			{
-				// Appended with no leading space, so the preceding arguments must end with a
-				// separator.
-				Args += "UPGRADE=SQL_Engine ";
+				Args += " UPGRADE=SQL_Engine ";
 
 				// Set the INSTANCENAME
 				Args += " INSTANCENAME=\"" + GetInstanceName() + "\" ";
 			}
 			else // add a new instance
             { 
-                Args += "ADDLOCAL=ALL ";
+                Args += " ADDLOCAL=ALL ";
 
 				// Set the INSTANCENAME
 				Args += " INSTANCENAME=\"" + GetInstanceName() + "\" ";

@@ -59,7 +59,7 @@ namespace BSFrame
 
 		/// <summary>
 		/// Runs Command with Args as the host does and waits for it; exit code 0 is success, and a
-		/// command that cannot be started fails.
+		/// command that cannot be started (or is empty) fails.
 		/// </summary>
 		public ErrorCodes Install()
 		{
@@ -80,7 +80,7 @@ namespace BSFrame
 					return process.ExitCode == 0 ? ErrorCodes.SUCCESS : ErrorCodes.INSTALL_FAILED;
 				}
 			}
-			catch (System.ComponentModel.Win32Exception ex)
+			catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex is InvalidOperationException)
 			{
 				LogUtil.Instance.WriteMessage(new ErrorLogItem(ex));
 				return ErrorCodes.INSTALL_FAILED;

@@ -88,11 +88,13 @@ namespace BootStrapper.Tests
 		[Fact]
 		public void RebootNeededPutsAnEarlierSetupAtStartupFirst()
 		{
+			Ini("[SETUP]\nPRODUCT_NAME=Vault");
 			Reg(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "ADMSetup2006", "setup.exe");
 			Reg(SessionManager, "PendingFileRenameOperations", new[] { "a" });
 			RebootNeeded check = new RebootNeeded();
 			Assert.Equal(ErrorCodes.BS_CANCELLED_ERROR, check.Execute());
 			Assert.Equal(Resources.GetString("PendingRebootNeeded_Message"), check.Message);
+			Assert.EndsWith("Restart the computer and run Vault setup again.", check.Log.Information);
 		}
 
 		[Theory]

@@ -132,6 +132,7 @@ namespace BootStrapper.Tests
 				Assert.Equal(expected, check.Execute());
 			}
 			Assert.Contains("Server=" + server, check.Log.Information);
+			Assert.DoesNotContain("{0}", check.Log.Information);
 			Assert.Equal(expected == ErrorCodes.SUCCESS ? string.Empty : Resources.GetString("CheckScanportOtherWS_Message"), check.Message);
 		}
 	}

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using BSFrame;
 using Xunit;
 
@@ -46,7 +45,7 @@ namespace BootStrapper.Tests
 		}
 
 		[Fact]
-		public void GatherLogFilesCopiesTheLastListedServerLog()
+		public void GatherLogFilesCopiesTheNewestDatedServerLog()
 		{
 			string install = Path.Combine(Folder, "server");
 			string serverLogs = Path.Combine(Folder, "serverlogs");
@@ -55,21 +54,19 @@ namespace BootStrapper.Tests
 			File.WriteAllText(Path.Combine(install, "Server", "Web", "Services", "web.config"),
 				"<configuration><connectivity.core><logging><add key=\"basefilename\" value=\"" + Path.Combine(serverLogs, "vault")
 				+ "\" /><add key=\"logfileextension\" value=\".log\" /></logging></connectivity.core></configuration>");
-			File.WriteAllText(Path.Combine(serverLogs, "vault_20240101.log"), "first day");
-			File.WriteAllText(Path.Combine(serverLogs, "vault_20240102.log"), "second day");
+			foreach (int day in new[] { 3, 4, 1, 2 })
+				File.WriteAllText(Path.Combine(serverLogs, "vault_2024010" + day + ".log"), "day " + day);
 			File.WriteAllText(Path.Combine(serverLogs, "other.log"), "not a server log");
 			Reg(ServerKey, "InstallLocation", install);
 
 			GatherLogFiles check = new GatherLogFiles();
 			Assert.Equal(ErrorCodes.SUCCESS, check.Execute());
 			Assert.Contains("vault_20240101.log", check.Log.Information);
-			Assert.Contains("vault_20240102.log", check.Log.Information);
 			Assert.DoesNotContain("other.log", check.Log.Information);
-			// The last file the folder lists is taken (in name order on Windows, so the newest of dated logs).
-			string last = check.Log.Information.Split('\n').Last(line => line.StartsWith("\t")).Trim();
-			string copy = Directory.GetFiles(Path.Combine(Folder, "logs"), "CopyOf" + Path.GetFileNameWithoutExtension(last) + "_*.log").Single();
-			Assert.Contains("Copied " + last + " to " + copy + ".", check.Log.Information);
-			Assert.Equal(File.ReadAllText(last), File.ReadAllText(copy));
+			string newest = Path.Combine(serverLogs, "vault_20240104.log");
+			string copy = Directory.GetFiles(Path.Combine(Folder, "logs"), "CopyOfvault_20240104_*.log").Single();
+			Assert.Contains("Copied " + newest + " to " + copy + ".", check.Log.Information);
+			Assert.Equal("day 4", File.ReadAllText(copy));
 		}
 
 		[Fact]
@@ -247,10 +244,6 @@ namespace BootStrapper.Tests
 					File.WriteAllText(Path.Combine(files, name), string.Empty);
 				Environment.SetEnvironmentVariable("ProgramFiles(x86)", Path.GetDirectoryName(files));
 				Ini("IISWEBSITENAME=Default Web Site\nIISPORTNUMBER=" + web.Port + "\n[ASPFILTER]\nINSTALL_CMD=true\nINSTALL_CMD_ARGS=");
-
-				// The job leaves its responses open; .NET Framework sets no connection limit for a
-				// loopback service point, Mono keeps the default of 2.
-				ServicePointManager.FindServicePoint(new Uri("http://localhost:" + web.Port + "/")).ConnectionLimit = int.MaxValue;
 
 				ASPState check = new ASPState();
 				Assert.Equal(ErrorCodes.SUCCESS, check.Execute());

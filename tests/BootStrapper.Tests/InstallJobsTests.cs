@@ -28,6 +28,13 @@ namespace BootStrapper.Tests
 			Assert.True(install.DelayReboot);
 		}
 
+		[Fact]
+		public void AnEmptyCommandFailsTheStep()
+		{
+			Ini("[ADDIN]\nINSTALL_CMD=");
+			Assert.Equal(ErrorCodes.INSTALL_FAILED, new ProductCode("ADDIN").Install());
+		}
+
 		[Theory]
 		[InlineData("REMOTESQL=1\nSQLSHARENAME=share\nSQLSERVERNAME=db\n[SETUP]\nPASSIVE=yes\n[MSDE]\nAUTODESKVIRTUALDIR=Vault\nSQLUSER=sa", 0,
 			" /qr+ VIRTUALDIRECTORY=Vault EDMWEBSERVER=TRUE SQLUSER=sa SQLPASSWORD=SQL_PASSWORD_PLACEHOLDER REMOTESQL=TRUE SQLSHARENAME=\"share\" SQLSERVERNAME=db")]

@@ -185,9 +185,9 @@ namespace BootStrapper.Tests
 		[Fact]
 		public void SQL2005EXPRESSAddsANewInstanceAndSetsTheStartFlag()
 		{
-			Ini("[SQL2005EXPRESS]\nINSTALL_CMD=/bin/echo\nEDM_MSDE_SAPWD=Pw-Express\nEDM_MSDE_SECURITYMODE=SQL\nDATADIR=/srv/data");
+			Ini("[SQL2005EXPRESS]\nINSTALL_CMD=/bin/echo\nINSTALL_CMD_ARGS=/qb\nEDM_MSDE_SAPWD=Pw-Express\nEDM_MSDE_SECURITYMODE=SQL\nDATADIR=/srv/data");
 			SQL2005EXPRESS install = new SQL2005EXPRESS();
-			Assert.Equal("ADDLOCAL=ALL  INSTANCENAME=\"AUTODESKVAULT\"  SAPWD=\"Pw-Express\" SECURITYMODE=\"SQL\"  INSTALLDATADIR=\"/srv/data\"", install.Args);
+			Assert.Equal("/qb ADDLOCAL=ALL  INSTANCENAME=\"AUTODESKVAULT\"  SAPWD=\"Pw-Express\" SECURITYMODE=\"SQL\"  INSTALLDATADIR=\"/srv/data\"", install.Args);
 			Assert.True(install.Check());
 			Assert.True(StartMSDE.StartProperty);
 
