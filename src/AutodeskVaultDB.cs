@@ -212,9 +212,10 @@ namespace BootStrapper
                         if (db != null)					
                         {
                             Log.Information += BootStrapper.Resources.GetString("ExistingDBUsers") + System.Environment.NewLine;
-                            // The connection to master is replaced with one bound to the vault
-                            // database, since users and tables are read per database; only this
-                            // later connection is closed in finally.
+                            // The connection to master is closed and replaced with one bound to
+                            // the vault database, since users and tables are read per database;
+                            // finally closes this later connection.
+                            adminCon.Close();
                             adminCon = SQLUtil.ConnectToServer(db.Name, dbUser, dbPasswd);
                             ArrayList users = SQLUtil.GetDatabaseUsers(adminCon);
                             foreach (SQLUtil.User user in users)

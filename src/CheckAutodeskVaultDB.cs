@@ -152,7 +152,7 @@ namespace BootStrapper
 				myReader = myCommand.ExecuteReader();
 				while (myReader.Read()) 
 				{
-					Utility.LogMessage(string.Format("\t{0,-20} : {1,-20} : {2,-20} : {3,-20}",myReader.GetString(0),myReader.GetString(1),myReader.GetString(2),myReader.GetString(3)));
+					Utility.LogMessage(string.Format("\t{0,-20} : {1,-20} : {2,-20} : {3,-20}",myReader.GetString(0),myReader.GetString(1),myReader[2],myReader[3]));
 				}
 				myReader.Close();
 

@@ -58,8 +58,8 @@ namespace BootStrapper
 		}
 
 		/// <summary>
-		/// Looks up the service by display name rather than service name. If no service matches, it
-		/// reports false, the same as a stopped service.
+		/// Looks up the service by its service name. If no service matches, it reports false, the
+		/// same as a stopped service.
 		/// </summary>
 		public static bool IsAutodeskVaultInstanceServiceRunning()
 		{
@@ -71,7 +71,7 @@ namespace BootStrapper
 
 			for(int i=0; i<services.Length; i++)
 			{
-				if(services[i].DisplayName.Equals(strServiceName))
+				if(services[i].ServiceName.Equals(strServiceName))
 				{
 					if(services[i].Status == ServiceControllerStatus.Running)
 					{
@@ -86,8 +86,8 @@ namespace BootStrapper
 
 
 		/// <summary>
-		/// Asks for a start and returns without waiting for the Running state. True means only that
-		/// Start did not throw.
+		/// Asks for a start and waits up to ten minutes for the Running state. False when the start
+		/// or the wait fails.
 		/// </summary>
 		public static bool StartAutodeskVaultInstanceService()
 		{
@@ -97,6 +97,7 @@ namespace BootStrapper
 				ServiceController ctrl = new ServiceController();
 				ctrl.ServiceName = "MSSQL$" + InstallMSDE.GetInstanceName();
 				ctrl.Start();
+				ctrl.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 10, 0));
 			}
 			catch
 			{

@@ -63,7 +63,7 @@ namespace BootStrapper
                 foreach (ManagementObject disk in searcher.Get())
                 {
                     string deviceID = disk["DeviceID"].ToString();
-                    string providerName = disk["ProviderName"].ToString().Trim();
+                    string providerName = Convert.ToString(disk["ProviderName"]).Trim();
 
                     if (deviceID.ToUpper().Equals(driveName.ToUpper()))
                     {

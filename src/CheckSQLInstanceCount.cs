@@ -80,6 +80,7 @@ namespace BootStrapper
                 if (sqlRootKey != null)
                 {
                     String[] sqlInstances = (String[])sqlRootKey.GetValue("InstalledInstances");
+                    sqlRootKey.Close();
 
                     if (sqlInstances != null && sqlInstances.Length >= MAX_MSDE_INSTANCE)
                     {

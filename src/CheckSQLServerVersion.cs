@@ -32,6 +32,7 @@ namespace BootStrapper
                 if (regKey != null)
                 {
                     retVal = regKey.GetValue("CurrentVersion").ToString();
+                    regKey.Close();
                 }
             }
             catch { ;}
@@ -49,6 +50,7 @@ namespace BootStrapper
                 if (regKey != null)
                 {
                     retVal = regKey.GetValue("CSDVersion").ToString();
+                    regKey.Close();
                 }
             }
             catch { ;}
@@ -87,12 +89,13 @@ namespace BootStrapper
                     if (sqlVersion != string.Empty)
                     {
                         BSFrame.Utility.LogMessage(String.Format(BootStrapper.Resources.GetString("LOG_CheckSQLServerVersion"), sqlVersion));
-                        // Both version strings must parse. An empty or malformed CSDVersion
-                        // throws, the exception is swallowed, and the result stays CANCELLED.
+                        // An empty CSDVersion (no service pack) reads as a build below any
+                        // service pack's. A malformed version throws, the exception is swallowed,
+                        // and the result stays CANCELLED.
                         Version msdeVersion = new Version(sqlVersion);
                         string csdVersion = GetSQLCSDVersion();
                         BSFrame.Utility.LogMessage(String.Format(BootStrapper.Resources.GetString("LOG_CheckSQLServerCSDVersion"), csdVersion));
-                        Version msdeCSDVersion = new Version(csdVersion);
+                        Version msdeCSDVersion = (csdVersion != string.Empty) ? new Version(csdVersion) : new Version();
                         // By referring to http://support.microsoft.com/kb/2004, 8.0.384 has strong reference compare with 8.0.194 or less
                         // We strong reference to 8.0.384 for checking, but allow 8.0.194 as workaround.
                         if ((msdeVersion.Major > 8)

@@ -140,6 +140,7 @@ namespace BootStrapper
 
 			// Get a list of all sites in the KVM Sites table
 			ArrayList sites = BSFrame.SQLUtil.GetAllSites(sqlConn);
+			sqlConn.Close();
 
 			// Is this server already a member site?
 			if (IsThisServerAMemberSite(sites))
@@ -496,10 +497,12 @@ namespace BootStrapper
 			// Both the Facilities and Sites tables are needed; without either, multi-site is not
 			// set up and the check is skipped.
 			if (!BSFrame.SQLUtil.TableExists(sqlConn, "Facilities") || !BSFrame.SQLUtil.TableExists(sqlConn, "Sites")) {
+				sqlConn.Close();
 				AddToLog("CheckAutodeskVaultInstanceSiteCompatibility_NoMSTables", "KnowledgeVaultMaster");
 				return false;
 			}
 
+			sqlConn.Close();
 			return true;
 		}
 

@@ -70,7 +70,8 @@ namespace BootStrapper
 
 					if((szArgValue = Utility.Arguments.GetValue(IniUtil.MSDESECTION, "SQLPASSWORD")) != string.Empty)
 					{
-						this.Args += " SQLPASSWORD=" + szArgValue;
+						this.AsterisksOutList.Add(" SQLPASSWORD=\"" + szArgValue + "\"");
+						this.Args += " SQLPASSWORD=\"" + szArgValue + "\"";
 					}
 					else
 					{

@@ -72,7 +72,7 @@ namespace BootStrapper
 				// 1 of the 2 was valid..
 				if (!regInstalled || !binaryInstalled)
 				{
-					this.Args.Replace("/i", " /fa " );
+					this.Args = this.Args.Replace("/i", " /fa " );
 				}
 			}
 			this.DisplayName = displayname;

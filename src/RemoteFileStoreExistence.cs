@@ -55,7 +55,7 @@ namespace BootStrapper
                 foreach (ManagementObject WmiObject in searcher.Get())
                 {
                     String devName = WmiObject["DeviceID"].ToString();
-                    String ntfsPath = WmiObject["ProviderName"].ToString().Trim();
+                    String ntfsPath = Convert.ToString(WmiObject["ProviderName"]).Trim();
                     
                     if (devName.ToUpper().Equals(rootdrivename.ToUpper()))
                     {
@@ -129,6 +129,7 @@ namespace BootStrapper
                 }
                 // Get the dbs
                 ArrayList arrayDatabases = SQLUtil.GetDatabases(cn);
+                cn.Close();
 
                 // Get the KnowledgeVaultMaster db.
                 String strVaultMasterDBName = string.Empty;
@@ -152,7 +153,9 @@ namespace BootStrapper
 
                 // Get the Vaults and their NTFS mount point locations.
                 Log.Information += Resources.GetString("LOG_ExistingVaults") + Environment.NewLine;
-                Hashtable hashDBNTFSRoot = SQLUtil.GetdbNameAndNTFSRoot(SQLUtil.ConnectToServer(VaultMasterDB.Name));
+                cn = SQLUtil.ConnectToServer(VaultMasterDB.Name);
+                Hashtable hashDBNTFSRoot = SQLUtil.GetdbNameAndNTFSRoot(cn);
+                cn.Close();
                 foreach (String strDBName in hashDBNTFSRoot.Keys)
                 {
                     String strNTFSRoot = (String)hashDBNTFSRoot[strDBName];

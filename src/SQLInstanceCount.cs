@@ -42,6 +42,7 @@ namespace BootStrapper
 				else
 				{
 					string[] instances = (string[])rkMSSQL.GetValue("InstalledInstances");
+					rkMSSQL.Close();
 					if (instances != null)
 					{
 						count = instances.Length;
@@ -81,6 +82,7 @@ namespace BootStrapper
                 if (rkMSSQL != null)
                 {
                     string[] instances = (string[])rkMSSQL.GetValue("InstalledInstances");
+                    rkMSSQL.Close();
                     // Below the limit there is room for a new instance, so no names are compared.
                     // For example, 15 installed names pass.
                     if (instances != null && instances.Length >= MAX_MSDE_INSTANCE)
@@ -101,7 +103,7 @@ namespace BootStrapper
 
 						if (!bFound)
 						{
-							Result = ErrorCodes.BSCHECK_INSUFFICIENT_DISK_SPACE;
+							Result = ErrorCodes.ERROR_INSTALL_FAILURE;
 							Message = String.Format(Resources.GetString("CheckSQLInstanceCount_Message"), 
 								Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"));
 							ToolTip = Resources.GetString("CheckSQLInstanceCount_ToolTip");

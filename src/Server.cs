@@ -53,7 +53,8 @@ namespace BootStrapper
 
 				if ((argValue = Arguments.Instance.GetValue("MSDE", "SQLPASSWORD")) != string.Empty)
 				{
-					Args += " SQLPASSWORD=" + argValue;
+					AsterisksOutList.Add(" SQLPASSWORD=\"" + argValue + "\"");
+					Args += " SQLPASSWORD=\"" + argValue + "\"";
 				}
 				else
 				{

@@ -132,6 +132,7 @@ namespace BootStrapper
                     SQLUtil.Database KnowledgeVaultMasterDB = SQLUtil.GetDatabase(SQLUtil.GetDatabases(cn), "KnowledgeVaultMaster");
 
                     // Log the Edm Server version in the DB
+                    cn.Close();
                     cn = SQLUtil.ConnectToServer(KnowledgeVaultMasterDB.Name);
                     String strDBVersion = SQLUtil.KnowledgeOptions(cn, "Database Version");
                     if (strDBVersion != String.Empty)

@@ -32,7 +32,7 @@ namespace BootStrapper
             // second clause just says at least one was found.
             if ((this.m_bWSE2RegKeyFound != this.m_bWSE2AssemFound) & ((((this.m_bWSE2RegKeyFound ? 1 : 0) | (this.m_bWSE2AssemFound ? 1 : 0)) ^ 1) == 0))
             {
-                base.Args.Replace("/i", " /fa ");
+                base.Args = base.Args.Replace("/i", " /fa ");
             }
         }
 

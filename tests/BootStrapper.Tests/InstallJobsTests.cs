@@ -39,6 +39,7 @@ namespace BootStrapper.Tests
 		[InlineData("REMOTESQL=1\nSQLSHARENAME=share\nSQLSERVERNAME=db\n[SETUP]\nPASSIVE=yes\n[MSDE]\nAUTODESKVIRTUALDIR=Vault\nSQLUSER=sa", 0,
 			" /qr+ VIRTUALDIRECTORY=Vault EDMWEBSERVER=TRUE SQLUSER=sa SQLPASSWORD=SQL_PASSWORD_PLACEHOLDER REMOTESQL=TRUE SQLSHARENAME=\"share\" SQLSERVERNAME=db")]
 		[InlineData("REMOTESQL=0\n[SETUP]\nQUIET=yes", 6, " SQLPASSWORD=SQL_PASSWORD_PLACEHOLDER")]
+		[InlineData("[SETUP]\nQUIET=yes\n[MSDE]\nSQLPASSWORD=Secret1", 6, "***")]
 		public void ServerBuildsItsCommandLineFromTheSetup(string ini, int iis, string tail)
 		{
 			Ini(ini + "\n[SERVER]\nINSTALL_CMD=/bin/echo\nINSTALL_CMD_ARGS=/i server.msi");
@@ -72,6 +73,8 @@ namespace BootStrapper.Tests
 			Assert.Equal(needed, install.Check());
 			if (needed)
 				Assert.Equal("WSE: /bin/echo /norestart /i wse.msi", Install(install));
+			else
+				Assert.Equal("/norestart  /fa  wse.msi", install.Args);
 		}
 
 		[Fact]

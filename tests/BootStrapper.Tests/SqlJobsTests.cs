@@ -27,7 +27,7 @@ namespace BootStrapper.Tests
 
 		[Theory]
 		[InlineData(15, false, ErrorCodes.VALIDATION_OK)]
-		[InlineData(16, false, ErrorCodes.BSCHECK_INSUFFICIENT_DISK_SPACE)]
+		[InlineData(16, false, ErrorCodes.FAILURE)]
 		[InlineData(16, true, ErrorCodes.VALIDATION_OK)]
 		public void SQLInstanceCountFailsAtSixteenInstancesWithoutItsOwn(int count, bool withOwn, ErrorCodes expected)
 		{
