@@ -146,8 +146,8 @@ namespace BootStrapper
         private FileAccessType[] Read_Write = {
                                                   FileAccessType.READ_CONTROL | FileAccessType.SYNCHRONIZE | FileAccessType.FILE_READ_DATA | FileAccessType.FILE_WRITE_DATA | FileAccessType.FILE_APPEND_DATA | FileAccessType.FILE_READ_EA | FileAccessType.FILE_WRITE_EA | FileAccessType.FILE_READ_ATTRIBUTES | FileAccessType.FILE_WRITE_ATTRIBUTES,
                                                   FileAccessType.READ_CONTROL | FileAccessType.SYNCHRONIZE | FileAccessType.GENERIC_READ | FileAccessType.FILE_WRITE_DATA | FileAccessType.FILE_APPEND_DATA | FileAccessType.FILE_WRITE_EA | FileAccessType.FILE_WRITE_ATTRIBUTES,
-                                                  FileAccessType.READ_CONTROL | FileAccessType.SYNCHRONIZE | FileAccessType.GENERIC_EXECUTE | FileAccessType.FILE_READ_DATA | FileAccessType.FILE_READ_EA | FileAccessType.FILE_READ_ATTRIBUTES,
-                                                  FileAccessType.GENERIC_READ | FileAccessType.GENERIC_EXECUTE,
+                                                  FileAccessType.READ_CONTROL | FileAccessType.SYNCHRONIZE | FileAccessType.GENERIC_EXECUTE | FileAccessType.FILE_READ_DATA | FileAccessType.FILE_READ_EA | FileAccessType.FILE_READ_ATTRIBUTES | FileAccessType.FILE_WRITE_DATA | FileAccessType.FILE_APPEND_DATA,
+                                                  FileAccessType.GENERIC_READ | FileAccessType.GENERIC_EXECUTE | FileAccessType.FILE_WRITE_DATA | FileAccessType.FILE_APPEND_DATA,
                                                   FileAccessType.FILE_WRITE_DATA | FileAccessType.FILE_APPEND_DATA | FileAccessType.FILE_EXECUTE
                                               };
         /// <summary>
@@ -157,8 +157,8 @@ namespace BootStrapper
         private FileAccessType[] Read_Write_List = {
                                                   FileAccessType.READ_CONTROL | FileAccessType.SYNCHRONIZE | FileAccessType.FILE_READ_DATA | FileAccessType.FILE_WRITE_DATA | FileAccessType.FILE_APPEND_DATA | FileAccessType.FILE_READ_EA | FileAccessType.FILE_WRITE_EA | FileAccessType.FILE_READ_ATTRIBUTES | FileAccessType.FILE_WRITE_ATTRIBUTES,
                                                   FileAccessType.READ_CONTROL | FileAccessType.SYNCHRONIZE | FileAccessType.GENERIC_READ | FileAccessType.FILE_READ_DATA | FileAccessType.FILE_WRITE_DATA | FileAccessType.FILE_APPEND_DATA | FileAccessType.FILE_WRITE_EA | FileAccessType.FILE_WRITE_ATTRIBUTES,
-                                                  FileAccessType.READ_CONTROL | FileAccessType.SYNCHRONIZE | FileAccessType.GENERIC_EXECUTE | FileAccessType.FILE_READ_DATA | FileAccessType.FILE_READ_EA | FileAccessType.FILE_READ_ATTRIBUTES,
-                                                  FileAccessType.GENERIC_READ | FileAccessType.GENERIC_EXECUTE | FileAccessType.FILE_READ_DATA
+                                                  FileAccessType.READ_CONTROL | FileAccessType.SYNCHRONIZE | FileAccessType.GENERIC_EXECUTE | FileAccessType.FILE_READ_DATA | FileAccessType.FILE_READ_EA | FileAccessType.FILE_READ_ATTRIBUTES | FileAccessType.FILE_WRITE_DATA | FileAccessType.FILE_APPEND_DATA,
+                                                  FileAccessType.GENERIC_READ | FileAccessType.GENERIC_EXECUTE | FileAccessType.FILE_READ_DATA | FileAccessType.FILE_WRITE_DATA | FileAccessType.FILE_APPEND_DATA
                                               };
         private enum AccessType : int
         {
@@ -421,7 +421,7 @@ namespace BootStrapper
                 // identity depends on the OS, the IIS version and the product type.
                 if ((ConfigAccount != null) && ConfigAccount.Equals("machine"))
                 {
-                    if (BSFrame.OperatingSystemInfo.GetOSType() == OS.Windows2008)
+                    if (BSFrame.OperatingSystemInfo.GetOSType() == OS.Windows2003)
                     {
                         if (BSFrame.OperatingSystemInfo.GetIISVersion() == IISVer.IISVer60)
                         {
@@ -624,22 +624,37 @@ namespace BootStrapper
             // the access masks.
             SecurityDescriptor security = SecurityDescriptor.GetFileSecurity(path, SECURITY_INFORMATION.DACL_SECURITY_INFORMATION);
             ArrayList aclList = new ArrayList();
+            ArrayList denyList = new ArrayList();
             // A DACL can hold several ACEs for the same SID. Their masks are OR-ed into one Acl
             // per SID, so a right granted in separate entries still counts as held, for example
-            // READ in one ACE and WRITE in another. Deny ACEs are merged the same way, because
-            // ace.AccessType is OR-ed without looking at the ACE type.
+            // READ in one ACE and WRITE in another. Deny ACEs are merged the same way into a list
+            // of their own, and the rights denied to any of the accounts are taken away from all.
             foreach (Ace ace in security.Dacl)
             {
-                if (this.IsExistAccessType(aclList, ace.Sid.SidString))
+                ArrayList list = (ace.Type == AceType.AccessDenied) ? denyList : aclList;
+                if (this.IsExistAccessType(list, ace.Sid.SidString))
                 {
-                    Acl existedAcl = GetAclFromAclList(aclList, ace.Sid.SidString);
+                    Acl existedAcl = GetAclFromAclList(list, ace.Sid.SidString);
                     existedAcl.AccessType |= (FileAccessType)ace.AccessType;
                 }
                 else
                 {
                     Acl acl = new Acl(ace.Sid.CanonicalName, ace.Sid.SidString, (FileAccessType)ace.AccessType);
-                    aclList.Add(acl);
+                    list.Add(acl);
                 }
+            }
+            FileAccessType denied = 0;
+            foreach (Object account in accountList)
+            {
+                Acl deniedAcl = GetAclFromAclList(denyList, new Sid((string)account).SidString);
+                if (deniedAcl != null)
+                {
+                    denied |= deniedAcl.AccessType;
+                }
+            }
+            foreach (Acl allowedAcl in aclList)
+            {
+                allowedAcl.AccessType &= ~denied;
             }
             // The check passes as soon as any one account, or any of its groups, holds every bit
             // of any one accepted mask. The masks are alternatives, not a combined requirement.

@@ -359,6 +359,7 @@ namespace BootStrapper
 						
 						// Save the document to a file and auto-indent the output.
 						doc.Save(xmlWriter);
+						xmlWriter.Close();
 					}
 					else
 					{
@@ -862,8 +863,9 @@ namespace BootStrapper
 			try
 			{
 				// Opening the file for reading is only a probe; an access-denied error triggers
-				// removal of a Deny-Read rule for BUILTIN\Users. The stream is never closed here.
+				// removal of a Deny-Read rule for BUILTIN\Users.
 				System.IO.FileStream objFileStream = System.IO.File.OpenRead(File);
+				objFileStream.Close();
 			}
 			catch (UnauthorizedAccessException)
 			{

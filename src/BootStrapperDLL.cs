@@ -882,6 +882,7 @@ namespace BootStrapper
                         if (resp != null)
                         {
                             strServerDefine = resp.Server;
+                            resp.Close();
                         }
                     }
                 }

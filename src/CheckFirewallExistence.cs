@@ -99,6 +99,7 @@ namespace BootStrapper
 						{
 							bIsEnabled = false;
 						}
+						key.Close();
 					}
 				}
 				catch {}

@@ -59,7 +59,7 @@ namespace BootStrapper
 					{
                         bSuccessfulResp = true;
 					}
-					// Closed only on the success path; an exception skips this call.
+					// Closed here on the success path; an error status's response is closed in the catch.
 					Resp.Close();
 				}
 				catch(Exception Ex)
@@ -73,6 +73,7 @@ namespace BootStrapper
 						if(Resp != null)
 						{
 							strServer = Resp.Server;
+							Resp.Close();
 						}
 					}
 				}

@@ -52,6 +52,10 @@ namespace BootStrapper
 
                 // Get the DNS host name of the PDC emulator.
                 string pdcFQDN = serverHost.Properties["dnsHostName"][0].ToString();
+                serverHost.Dispose();
+                serverEntry.Dispose();
+                defaultNC.Dispose();
+                rootDse.Dispose();
 
                 // The local FQDN is built from the NetBIOS machine name plus the AD domain, so a
                 // host whose DNS name differs from its NetBIOS name compares unequal.

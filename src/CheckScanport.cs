@@ -93,6 +93,7 @@ namespace BootStrapper
                 this.ToolTip = BootStrapper.Resources.GetString("CheckScanport_ToolTip");
             }
             BSFrame.Utility.LogMessage(e.Message);
+            testTCP.Close();
         }
         catch(Exception e)
         {

@@ -1159,7 +1159,7 @@ namespace BootStrapper
 										bool bPortFound = false;
 
 										string strEntryValue = regFirewallRulesKey.GetValue(strEntryName).ToString();
-										if (strEntryValue.Contains("LPort=" + nPort.ToString()))
+										if (strEntryValue.Contains("|LPort=" + nPort.ToString() + "|"))
 										{
 											bPortFound = true;
 										}

@@ -47,6 +47,9 @@ namespace BootStrapper
                 // The fsmoRoleOwner value names the NTDS Settings object, so its parent is the
                 // server object that holds dnsHostName.
                 fsmoRoleOwner = fsmoRoleOwnerEntry.Parent.Properties["dnsHostName"][0].ToString ();
+                fsmoRoleOwnerEntry.Dispose();
+                namingContext.Dispose();
+                rootDSE.Dispose();
 
                 ActiveDs.ADSystemInfo domainName = new ActiveDs.ADSystemInfoClass();
                 String bootStrapperServerName = Environment.MachineName + "." + domainName.DomainDNSName;

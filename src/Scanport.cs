@@ -62,6 +62,7 @@ namespace BootStrapper
             {
                 // Port is free
                 Result = ErrorCodes.SUCCESS;
+                client.Close();
             }
             // We are here if port IS in use
             catch (Exception ex)
@@ -86,6 +87,7 @@ namespace BootStrapper
                 Log.Information += "\t ResponseUri=" + response.ResponseUri;
                 Log.Information += "\t Server=" + response.Server;
                 Log.Information += "\t StatusCode=" + response.StatusCode;
+                response.Close();
             }
 
             // Check if we got an EdmWs response

@@ -17,5 +17,10 @@ namespace Microsoft.Win32.Security
 		/// The entry's access mask.
 		/// </summary>
 		public AccessMask AccessType { get; }
+
+		/// <summary>
+		/// The entry's type: whether it allows or denies its access mask.
+		/// </summary>
+		public AceType Type { get; }
 	}
 }
