@@ -1068,8 +1068,10 @@ namespace BootStrapper
 								// is open to all, so the firewall is not counted as blocking; a
 								// missing value throws and keeps the enabled result.
 								bIsEnabled = !regGloballyOpenPortsKey.GetValue(nPort.ToString()+":TCP").ToString().StartsWith(nPort.ToString()+":TCP:*:Enabled");
+								regGloballyOpenPortsKey.Close();
 							}
 						}
+						regKey.Close();
 					}
 				}
 				catch
