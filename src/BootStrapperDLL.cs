@@ -156,7 +156,7 @@ namespace BootStrapper
 
                 //get the file name
                 string[] logfiles = Directory.GetFiles(Path.GetDirectoryName(logFilePath), Path.GetFileName(logFilePath));
-                Array.Sort(logfiles);
+                Array.Sort(logfiles, (a, b) => File.GetLastWriteTime(a).CompareTo(File.GetLastWriteTime(b)));
 
                 // With no matching log files nothing is copied and the check still succeeds.
                 if (logfiles.Length > 0)

@@ -27,10 +27,10 @@ namespace BootStrapper
 			Result = ErrorCodes.Success;
 
 			Utility.LogMessage(Resources.GetString("Information"), true);
+			StreamWriter streamWriter = null;
 			try 
 			{		
 				EventLog[] logs = EventLog.GetEventLogs();
-				StreamWriter streamWriter = null;
 				foreach (EventLog log in logs) 
 				{
 					
@@ -68,7 +68,7 @@ namespace BootStrapper
 						}
 					}
 				
-					// A failure before this line leaves the current writer unclosed.
+					// A failure before this line leaves the current writer for the catch to close.
 					if (streamWriter != null)
 					{
 						streamWriter.Flush();
@@ -80,6 +80,8 @@ namespace BootStrapper
 			{
 				Utility.LogMessage(ex.Message);
 				Utility.LogMessage(ex.StackTrace);
+				if (streamWriter != null)
+					streamWriter.Close();
 				Result = ErrorCodes.ValidationFailed;
 			}
 			Utility.LogMessage("   ");

@@ -135,6 +135,7 @@ namespace BootStrapper
                 // splits the pattern into folder and wildcard. No matching files is not treated as
                 // a failure.
                 string[] arrLogFileNames = Directory.GetFiles(Path.GetDirectoryName(strServerLogFilePath), Path.GetFileName(strServerLogFilePath));
+                Array.Sort(arrLogFileNames, (a, b) => File.GetLastWriteTime(a).CompareTo(File.GetLastWriteTime(b)));
                 if (arrLogFileNames.Length > 0)
                 {
                     Utility.LogMessage(Resources.GetString("LOG_ServerLogFileNames"));
@@ -143,8 +144,8 @@ namespace BootStrapper
                         Utility.LogMessage("\t" + strLogFileName);
                     }
 
-                    // Takes the last entry as the newest, which relies on the file system
-                    // returning names in an order where the newest sorts last.
+                    // Takes the last entry as the newest, since the names are sorted by their last
+                    // write time.
                     string strLastLogFileName = arrLogFileNames[arrLogFileNames.Length - 1];
 
                     string strFileDestination = Utility.CreateLogFileName("CopyOf" + Path.GetFileNameWithoutExtension(strLastLogFileName) + "_");

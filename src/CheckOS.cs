@@ -30,6 +30,7 @@ namespace BootStrapper
 					// A missing CSDVersion value throws on ToString, so a machine with no service
 					// pack gets NONE rather than SP_0.
 					string strServPack = regOS.GetValue("CSDVersion").ToString();
+					regOS.Close();
 					if(strServPack!=null && strServPack.Length>0)
 					{
 						if(strServPack.Equals("Service Pack 1"))
@@ -81,6 +82,7 @@ namespace BootStrapper
 					{
 						Utility.LogMessage("Operating System=Windows 2000");
 						Utility.LogMessage("Service Pack=" + regOS.GetValue("CSDVersion").ToString());
+						regOS.Close();
 					}
 				}
 				catch

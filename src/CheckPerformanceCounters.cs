@@ -45,6 +45,8 @@ namespace BootStrapper
 
                 string[] counter = (string[])counterKey.GetValue("Counter");
                 string[] help = (string[])counterKey.GetValue("Help");
+                counterKey.Close();
+                rootKey.Close();
 
                 int countervalue = -1;
                 int helpvalue = -1;

@@ -67,7 +67,8 @@ namespace BootStrapper
                     System.Management.ManagementObjectSearcher searcher =
                         new System.Management.ManagementObjectSearcher(selectQuery);
 
-                    foreach (System.Management.ManagementObject process in searcher.Get())
+                    System.Management.ManagementObjectCollection processes = searcher.Get();
+                    foreach (System.Management.ManagementObject process in processes)
                     {
                         // Reset for each process so a null property never shows the previous
                         // process's value.
@@ -87,7 +88,10 @@ namespace BootStrapper
 
 
                         BSFrame.Utility.LogMessage(String.Format("{0,-20} : {1,-50}", name, commandline));
+                        process.Dispose();
                     }
+                    processes.Dispose();
+                    searcher.Dispose();
                 }
             }
             catch (Exception e)

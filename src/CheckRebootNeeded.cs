@@ -21,7 +21,7 @@ namespace BootStrapper
 
         /// <summary>
         /// Check if we need to reboot system based on registry
-        /// at HKLM\System\CurrentControlSet\Control\Session Manager\FileRenameOperations
+        /// at HKLM\System\CurrentControlSet\Control\Session Manager, value PendingFileRenameOperations
         /// we want to detect that we really updated files during installation and 
         /// Windows has put something in queue that files are going to be renamed on next reboot. 
         /// </summary>
@@ -33,7 +33,7 @@ namespace BootStrapper
 
             try
             {
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Control\Session Manager\FileRenameOperations");
+                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Control\Session Manager");
 
                 // Consider it is not set if no key is found.
                 if (regKey == null)
@@ -41,9 +41,8 @@ namespace BootStrapper
                     return false;
                 }
 
-                string[] strValueNames = regKey.GetValueNames();
-                // Any value under the key counts as a pending rename, whatever its contents.
-                if (strValueNames != null && strValueNames.Length > 0)
+                // The queued renames are the PendingFileRenameOperations value, whatever its contents.
+                if (regKey.GetValue("PendingFileRenameOperations") != null)
                 {
                     retVal = true;
                 }
@@ -68,8 +67,8 @@ namespace BootStrapper
             {
                 System.Version curMDACversion = new System.Version(BSFrame.Utility.GetMDACVersion());
 
-                if (curMDACversion.Major < 2
-                    || (curMDACversion.Major == 2 && curMDACversion.Minor < 71))
+                if (decimal.Parse(curMDACversion.Major + "." + curMDACversion.Minor,
+                    System.Globalization.CultureInfo.InvariantCulture) < 2.71m)
                 {
                     retVal = true;
                 }

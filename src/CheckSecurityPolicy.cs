@@ -94,9 +94,8 @@ namespace BootStrapper
 				}
 				else
 				{
-					// A missing forceguest value makes the cast throw, and Run has no catch around
-					// it.
-					int lsaSetting = (int)regKey.GetValue("forceguest");
+					// A missing forceguest value reads as -1, so it is reported as a missing key is.
+					int lsaSetting = (int)regKey.GetValue("forceguest", -1);
 					// Guest only warns, and any other non-classic value is only informational.
 					if (lsaSetting != LSA_CLASSIC)
 					{

@@ -58,7 +58,13 @@ namespace BootStrapper
 							Utility.LogMessage("\tArchitecture:\t\tAlpha");
 							break;
 						case 3:
+							Utility.LogMessage("\tArchitecture:\t\tPowerPC");
+							break;
+						case 6:
 							Utility.LogMessage("\tArchitecture:\t\tIA64");
+							break;
+						case 9:
+							Utility.LogMessage("\tArchitecture:\t\tx64");
 							break;
 						default:
 							Utility.LogMessage("\tArchitecture:\t\tUnknown");

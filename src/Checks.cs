@@ -738,10 +738,10 @@ namespace BootStrapper
 		{
 			Result = BSFrame.ErrorCodes.STATUS_PREREQ_INSTALL_SUCCESS;
 
+			StreamWriter swOutput = null;
 			try 
 			{
 				EventLog[] oLogs = EventLog.GetEventLogs();
-				StreamWriter swOutput = null;
 				string strName = "";
 				string strSource = Resources.GetString("SourceLogProp");
 				string strDate = Resources.GetString("DateLogProp");
@@ -806,6 +806,8 @@ namespace BootStrapper
 				err.Message = e.Message;
 				err.Trace = e.StackTrace;
 				BSFrame.LogUtil.Instance.WriteMessage(err);
+				if (swOutput != null)
+					swOutput.Close();
 				// Any failure while reading or writing the logs fails this check.
 				Result = BSFrame.ErrorCodes.PREREQ_INSTALL_FAILURE;
 			}

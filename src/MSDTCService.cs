@@ -20,13 +20,13 @@ using System;
             ToolTip = string.Empty;
             ServiceController MSDTCServiceController = new ServiceController();
             MSDTCServiceController.ServiceName = "MSDTC";
-            // Reading Status throws InvalidOperationException when the service does not exist.
-            // That read is outside the try, so the exception leaves Run.
-            if (MSDTCServiceController.Status != ServiceControllerStatus.Running){
-                try{
+            // Reading Status throws InvalidOperationException when the service does not exist,
+            // which the first catch reports as a failure to start.
+            try{
+                if (MSDTCServiceController.Status != ServiceControllerStatus.Running){
                     MSDTCServiceController.Start();
                     TimeSpan timeoutVal = new TimeSpan(0, 2, 0);
-                    MSDTCServiceController.WaitForStatus(ServiceControllerStatus.Running, timeoutVal);}
+                    MSDTCServiceController.WaitForStatus(ServiceControllerStatus.Running, timeoutVal);}}
                 catch (System.InvalidOperationException){
                     Result = ErrorCodes.ERROR_INSTALL_FAILURE;
                     Message = ToolTip = Resources.GetString("CheckMSDTCServiceFailure_Message");
@@ -42,7 +42,7 @@ using System;
                     log.Title = Resources.GetString("Exception");
                     log.Message = e.Message;
                     log.Trace = e.StackTrace;
-                    LogUtil.Instance.WriteMessage(log);}}
+                    LogUtil.Instance.WriteMessage(log);}
             // Releases the controller handle on every path that reaches here.
             MSDTCServiceController.Close();
             return Result;}}}

@@ -39,6 +39,7 @@ namespace BootStrapper
                         // A missing Ident value makes GetValue return null, so ToString throws;
                         // the empty catch turns that into false.
                         string strIdent = rkTabletOS.GetValue("Ident").ToString();
+                        rkTabletOS.Close();
                         if (strIdent != null && strIdent.Length > 0)
                             bIsXPTablet = true;
                     }
@@ -72,6 +73,7 @@ namespace BootStrapper
                     if (rkMediaCenter != null)
                     {
                         string strIdent = rkMediaCenter.GetValue("Ident").ToString();
+                        rkMediaCenter.Close();
                         if (strIdent != null && strIdent.Length > 0)
                             bIsXPMedialCenter = true;
                     }

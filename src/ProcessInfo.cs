@@ -53,7 +53,8 @@ namespace BootStrapper
                     String strCommandLine = null;
                     SelectQuery query = new SelectQuery("Win32_Process");
                     ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-                    foreach (ManagementObject proc in searcher.Get())
+                    ManagementObjectCollection processes = searcher.Get();
+                    foreach (ManagementObject proc in processes)
                     {
                         // Reset on every pass so a null property does not carry the previous
                         // process's value into this line.
@@ -67,8 +68,10 @@ namespace BootStrapper
 
                         Log.Information += String.Format("{0,-20} : {1,-50}",
                                                 strName, strCommandLine) + Environment.NewLine;
-
+                        proc.Dispose();
                     }
+                    processes.Dispose();
+                    searcher.Dispose();
                 }
             }
 

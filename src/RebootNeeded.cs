@@ -92,10 +92,11 @@ namespace BootStrapper
             bool willRebootBeNeeded = false;
             try
             {
-                // Accepts any "major.minor" string; below 2.71 (e.g. 2.70 or 1.5) means a reboot
-                // will be needed. A string that cannot be parsed gives false.
+                // Accepts any "major.minor" string, its minor part read as decimal places; below
+                // 2.71 (e.g. 2.70 or 1.5, but not 2.8) means a reboot will be needed. A string that
+                // cannot be parsed gives false.
                 Version mdacVersion = new Version(OperatingSystemInfo.GetMDACVersion());
-                if (mdacVersion.Major < 2 || (mdacVersion.Major == 2 && mdacVersion.Minor < 71))
+                if (decimal.Parse(mdacVersion.Major + "." + mdacVersion.Minor, System.Globalization.CultureInfo.InvariantCulture) < 2.71m)
                 {
                     willRebootBeNeeded = true;
                 }

@@ -53,8 +53,8 @@ namespace BootStrapper
             ErrorCodes retcode = ErrorCodes.SUCCESS;
             RegistryKey policyKey;
 
-            // A missing policy key or an EnableLUA value other than 0 or 1 is treated as "reboot
-            // required".
+            // A missing policy key, a missing EnableLUA value or one other than 0 or 1 is treated
+            // as "reboot required".
             policyKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Policies\System");
             if (policyKey == null)
             {
@@ -63,9 +63,8 @@ namespace BootStrapper
             }
             else
             {
-                // A missing EnableLUA value gives null, and this cast then throws; nothing here
-                // catches that.
-                int nUAC = (int)policyKey.GetValue("EnableLUA");
+                // A missing EnableLUA value reads as -1, which is neither 0 nor 1.
+                int nUAC = (int)policyKey.GetValue("EnableLUA", -1);
                 if (nUAC != DISABLELUA)
                 {
                     if (nUAC == ENABLELUA)

@@ -53,7 +53,13 @@ namespace BootStrapper
 							Log.Information += "\tArchitecture:\t\tAlpha" + Environment.NewLine;
 							break;
 						case 3:
+							Log.Information += "\tArchitecture:\t\tPowerPC" + Environment.NewLine;
+							break;
+						case 6:
 							Log.Information += "\tArchitecture:\t\tIA64" + Environment.NewLine;
+							break;
+						case 9:
+							Log.Information += "\tArchitecture:\t\tx64" + Environment.NewLine;
 							break;
 						default:
 							Log.Information += "\tArchitecture:\t\tUnknown" + Environment.NewLine;

@@ -100,6 +100,7 @@ namespace BootStrapper.Tests
 		[Theory]
 		[InlineData("2.70.7713.0", ErrorCodes.BS_CANCELLED_ERROR)]
 		[InlineData("2.81.1117.0", ErrorCodes.SUCCESS)]
+		[InlineData("2.8", ErrorCodes.SUCCESS)]
 		public void RebootNeededWantsMdac271(string mdac, ErrorCodes expected)
 		{
 			Reg(@"SOFTWARE\Microsoft\DataAccess", "FullInstallVer", mdac);

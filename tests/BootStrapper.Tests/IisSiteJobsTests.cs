@@ -55,7 +55,10 @@ namespace BootStrapper.Tests
 				"<configuration><connectivity.core><logging><add key=\"basefilename\" value=\"" + Path.Combine(serverLogs, "vault")
 				+ "\" /><add key=\"logfileextension\" value=\".log\" /></logging></connectivity.core></configuration>");
 			foreach (int day in new[] { 3, 4, 1, 2 })
+			{
 				File.WriteAllText(Path.Combine(serverLogs, "vault_2024010" + day + ".log"), "day " + day);
+				File.SetLastWriteTime(Path.Combine(serverLogs, "vault_2024010" + day + ".log"), new DateTime(2024, 1, day));
+			}
 			File.WriteAllText(Path.Combine(serverLogs, "other.log"), "not a server log");
 			Reg(ServerKey, "InstallLocation", install);
 
