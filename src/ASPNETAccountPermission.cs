@@ -837,7 +837,7 @@ namespace BootStrapper
                     // IISWEBSITEID picks the site whose root folder is checked. If the metabase
                     // entry cannot be read, only this item is reported as failed.
                     DirectoryEntry de = new DirectoryEntry(string.Format(@"IIS://LocalHost/W3SVC/{0}/ROOT", BSFrame.Arguments.Instance.GetValue(string.Empty, "IISWEBSITEID")));
-                    Path = de.Properties["Path"][0].ToString();
+                    Path = Environment.ExpandEnvironmentVariables(de.Properties["Path"][0].ToString());
                     if (this.CheckAccessPermissions(AccountList, Path, AccessType.Read))
                     {
                         hasPermissions[4] = true;

@@ -88,6 +88,7 @@ namespace BootStrapper
 									&& (new System.IO.FileInfo(childEntry.Properties["FilterPath"][0].ToString()).Exists))
 								{
 									filterEnabled = true;
+									childEntry.Close();
 									break;
 								}
 							}

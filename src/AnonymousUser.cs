@@ -77,14 +77,14 @@ namespace BootStrapper
 
 				foreach ( DirectoryEntry user in accounts.Children ) 
 				{
-					// Equals is case-sensitive, so the names must match exactly, case included.
-					if (user.SchemaClassName.Equals("User") && user.Name.Equals( anonymousUser ) ) 
+					if (user.SchemaClassName.Equals("User") && user.Name.Equals( anonymousUser, StringComparison.OrdinalIgnoreCase ) ) 
 					{
                         found = true;
 
                         Log.Information = String.Format( Resources.GetString( "LOG_AnonymousUserFound" ), anonymousUser);
 
 						object nEntries = user.Properties["UserFlags"][0];
+						user.Close();
 						int userFlagsValue = (int)nEntries;
 					
 						// UF_ACCOUNTDISABLE bit; e.g. flags 0x0202 contain it, so the account
@@ -104,7 +104,9 @@ namespace BootStrapper
 						// Only the first matching user is examined.
 						break;
 					}
+					user.Close();
 				}
+				accounts.Close();
 
                 if ( !found )
                 {

@@ -25,7 +25,7 @@ namespace BootStrapper
             // A missing property throws when indexed; that property is skipped so the rest are
             // still logged.
             String[] properties = new String[] {
-                "AccessFlags", "/*MSG0*/AccessSSLFlags", "AnonymousUserName",
+                "AccessFlags", "AccessSSLFlags", "AnonymousUserName",
                 "AppFriendlyName", "AppIsolated", "AppRoot", "AuthFlags", "Path"
             };
             foreach (String property in properties)
@@ -97,16 +97,17 @@ namespace BootStrapper
                     Log.Information += string.Format(Resources.GetString("LOG_AnonymousUserName"), strIISWebSiteName, paramUserName);
                     DirectoryEntry localMachine = new DirectoryEntry("WinNT://" + Environment.MachineName);
 
-                    // Only local machine accounts are searched, by exact and case-sensitive name
-                    // match. A domain account is therefore reported as not found.
+                    // Only local machine accounts are searched, by name in any letter case. A
+                    // domain account is therefore reported as not found.
                     foreach (DirectoryEntry child in localMachine.Children)
                     {
                         if (child.SchemaClassName.Equals("User"))
-                            if (child.Name.Equals(paramUserName))
+                            if (child.Name.Equals(paramUserName, StringComparison.OrdinalIgnoreCase))
                             {
                                 userFound = true;
                                 Log.Information += string.Format(Resources.GetString("LOG_AnonymousUserFound"), paramUserName);
                                 int userFlags = (int)child.Properties["UserFlags"][0];
+                                child.Close();
                                 // Bit 2 of UserFlags marks a disabled account.
                                 int ADS_UF_ACCOUNTDISABLE = 2;
                                 if ((userFlags & ADS_UF_ACCOUNTDISABLE) != 0)
@@ -119,7 +120,9 @@ namespace BootStrapper
                                 Result = BSFrame.ErrorCodes.SUCCESS;
                                 break;
                             }
+                        child.Close();
                     }//end foreach
+                    localMachine.Close();
 
                     // A user who is not found fails the check, as a disabled one does.
                     if (!userFound)

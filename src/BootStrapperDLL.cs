@@ -405,9 +405,7 @@ namespace BootStrapper
             }
             else if (imisVersion >= IISVer.IIS5)
             {
-                // This compares with IIS7 while the sibling checks compare with IIS6, so in this
-                // check the metabase access test runs only for versions above IIS 7.
-                if (imisVersion > IISVer.IIS7 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+                if (imisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
                 {
                     Result = ErrorCodes.FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
@@ -434,18 +432,19 @@ namespace BootStrapper
                 using (RegistryKey LocalMachine64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
                     // Opening the 64-bit view reads the same keys whether the process runs as
-                    // 32-bit or 64-bit. A missing PLM key or CurVersion value throws here, and
-                    // nothing in this method catches it.
+                    // 32-bit or 64-bit.
                     RegistryKey plmRegKey = LocalMachine64.OpenSubKey(@"SOFTWARE\Autodesk\PLM");
-                    string plmCurVersion = plmRegKey.GetValue("CurVersion").ToString();
-                    plmRegKey = null;
+                    object plmCurVersion = null == plmRegKey ? null : plmRegKey.GetValue("CurVersion");
+                    if (null != plmRegKey)
+                        plmRegKey.Close();
 
-                    // The per-version Install key is preferred; when it is absent the site name
-                    // passed in the arguments is used.
-                    plmRegKey = LocalMachine64.OpenSubKey(string.Format(@"SOFTWARE\Autodesk\PLM\{0}\Install", plmCurVersion));
+                    // The per-version Install key is preferred; when it, its value or the PLM key
+                    // above is absent the site name passed in the arguments is used.
+                    plmRegKey = null == plmCurVersion ? null : LocalMachine64.OpenSubKey(string.Format(@"SOFTWARE\Autodesk\PLM\{0}\Install", plmCurVersion));
                     if (null != plmRegKey)
                     {
-                        websiteName = plmRegKey.GetValue("IISWEBSITENAME").ToString();
+                        websiteName = plmRegKey.GetValue("IISWEBSITENAME", defaultWebsiteName).ToString();
+                        plmRegKey.Close();
                     }
                     else
                     {
@@ -666,6 +665,7 @@ namespace BootStrapper
                 //create IIS ISWEBSITEID dependency
                 DirectoryEntry IIsTimerWebSite = new DirectoryEntry(string.Format("IIS://LocalHost/W3SVC/{0}", Arguments.Instance.GetValue(string.Empty, "IISWEBSITEID")));
                 timeout = IIsTimerWebSite.Properties["ConnectionTimeout"][0].ToString();
+                IIsTimerWebSite.Close();
                 Log.Information += string.Format(Resources.GetString("LOG_IISConnectionTimeOut"), timeout) + Environment.NewLine;
 
                 // ConnectionTimeout is in seconds, so 900 is the 15-minute floor; a value of 600
@@ -714,11 +714,13 @@ namespace BootStrapper
             // Nothing is written to the metabase until CommitChanges; if it throws, the catch
             // below overwrites the result and message set by Run.
             Dir.CommitChanges();
+            Dir.Close();
 
             // A fresh DirectoryEntry is opened so the value is read back from the metabase rather
             // than from the cached properties of the entry just edited.
             DirectoryEntry checkDir = new DirectoryEntry(metabasePath);
             string strNewValue = checkDir.Properties[propertyName].Value.ToString();
+            checkDir.Close();
             }
             catch (Exception)
             {

@@ -67,15 +67,14 @@ namespace BootStrapper
 				DirectoryEntry ent = new DirectoryEntry("WinNT://"+Environment.MachineName);
 				foreach(DirectoryEntry user in ent.Children)
 				{
-					// Names are compared case-sensitively with Equals, so a name that differs only
-					// in case from the account is reported as not found.
-					if(user.SchemaClassName.Equals("User") && user.Name.Equals(Anonymous)) // found the user
+					if(user.SchemaClassName.Equals("User") && user.Name.Equals(Anonymous, StringComparison.OrdinalIgnoreCase)) // found the user
 					{
 						found = true;
 						Utility.LogMessage(string.Format(Resources.GetString("LOG_AnonymousUserFound"),Anonymous),true);
 						// UserFlags is the WinNT account flag word; only bit 0x0002 is tested
 						// here.
 						int flags = (int) user.Properties["UserFlags"][0];
+						user.Close();
 						// if the user is disabled the account-disabled
 						// bit (0x0002) is set in the user flags.
 						int disableFlag = 0x0002;
@@ -92,7 +91,9 @@ namespace BootStrapper
 						}
 						break;
 					}
+					user.Close();
 				}
+				ent.Close();
 				if(!found)
 				{
 					Message = string.Format(Resources.GetString("CheckAnonymousUserNotFound_Message"),Anonymous);

@@ -28,7 +28,7 @@ namespace BootStrapper
 		{
 			// Each property is read in its own try so that one missing property does not stop the
 			// others from being logged.
-			foreach(string prop in new string [] {"AccessFlags","/*MSG0*/AccessSSLFlags","AnonymousUserName","AppFriendlyName",
+			foreach(string prop in new string [] {"AccessFlags","AccessSSLFlags","AnonymousUserName","AppFriendlyName",
 					  "AppIsolated","AppRoot","AuthFlags","Path"})
 			{
 				try
@@ -99,11 +99,12 @@ namespace BootStrapper
 						DirectoryEntry ent = new DirectoryEntry("WinNT://"+Environment.MachineName);
 						foreach(DirectoryEntry user in ent.Children)
 						{
-							if(user.SchemaClassName.Equals("User") && user.Name.Equals(AnonymousName)) // found the user
+							if(user.SchemaClassName.Equals("User") && user.Name.Equals(AnonymousName, StringComparison.OrdinalIgnoreCase)) // found the user
 							{
 								found = true;
 								Utility.LogMessage(string.Format(Resources.GetString("LOG_AnonymousUserFound"), AnonymousName), true);
 								int flags = (int) user.Properties["UserFlags"][0];
+								user.Close();
 								// if the user is disabled the account-disabled
 								// bit (0x0002) is set in the user flags.
 								int disableFlag = 0x0002;
@@ -120,7 +121,9 @@ namespace BootStrapper
 								}
 								break;
 							}
+							user.Close();
 						}
+						ent.Close();
 						if(!found)
 						{
 							// Unlike CheckAnonymousUser, Result was Success here, so it has to be

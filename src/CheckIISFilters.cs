@@ -36,6 +36,7 @@ namespace BootStrapper
                             foreach (DirectoryEntry filter in entry.Children)
                             {
                                 Utility.LogMessage(filter.Name);
+                                filter.Close();
                                 Result = ErrorCodes.PMP_ERROR_IISFILTERS_FOUND;
                             }
 
@@ -45,10 +46,13 @@ namespace BootStrapper
                                 ToolTip = string.Format(Resources.GetString("CheckIISFilters_ToolTip"), 
                                     Utility.Arguments.GetValue(IniUtil.BOOTSECTION, "PRODUCTNAME"));
                                 Utility.LogMessage(Resources.GetString("RESOLUTION_CheckIISFilters"), true);
+                                entry.Close();
                                 break;
                             }
                         }
+                        entry.Close();
                     }
+                    w3svc.Close();
                 }
                 catch (Exception Ex)
                 {

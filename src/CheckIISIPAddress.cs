@@ -46,6 +46,7 @@ namespace BootStrapper
 					// Only the first binding is read. Its form is "IP:port:host", so text before
 					// the first colon is a specific IP address.
 					string strServerBindingTag = w3svc.Properties["ServerBindings"][0].ToString();
+					w3svc.Close();
 
                     Utility.LogMessage(string.Format(Resources.GetString("LOG_IISDefaultServerBindings"), strServerBindingTag), true);
 
@@ -60,6 +61,8 @@ namespace BootStrapper
 				}
 				catch(Exception Ex)
 				{	
+                    Result = ErrorCodes.PMP_ERROR_IISNOTADMIN;
+                    Message = Ex.Message;
                     Utility.LogMessage(Resources.GetString("Exception"));
                     Utility.LogMessage(Ex.Message);
                     Utility.LogMessage(Ex.StackTrace);

@@ -34,7 +34,7 @@ namespace BootStrapper
                     DirectoryEntry w3svc = new DirectoryEntry("IIS://LocalHost/W3SVC/1/ROOT");
 
                     //Check root path
-                    defaultRootDir = w3svc.Properties["Path"][0].ToString();
+                    defaultRootDir = Environment.ExpandEnvironmentVariables(w3svc.Properties["Path"][0].ToString());
                 }
                 catch
                 {
@@ -42,8 +42,6 @@ namespace BootStrapper
                 }
 
                 Utility.LogMessage(string.Format(Resources.GetString("LOG_IISDefaultRootDir"), defaultRootDir), true);
-                // A Path holding environment variables is not expanded and would be reported as
-                // missing.
                 if (!Directory.Exists(defaultRootDir))
                 {
                     Result = ErrorCodes.PMP_ERROR_IISROOTPATHNODIR;

@@ -40,6 +40,7 @@ using System;
                         if (child.SchemaClassName == "IIsFilters"){
                             foreach (DirectoryEntry filter in child.Children){
                                 Log.Information += filter.Name + Environment.NewLine;
+                                filter.Close();
                                 // Every filter found marks the result, so the block below runs
                                 // once at least one filter exists.
                                 Result = ErrorCodes.ERROR_INSTALLFILTER;
@@ -50,8 +51,8 @@ using System;
                                 Message = string.Format(Resources.GetString("CheckIISFilters_Message"), ISWEBSITENAME);
                                 ToolTip = string.Format(Resources.GetString("CheckIISFilters_ToolTip"), ISWEBSITENAME, PRODUCT_KEY);
                                 Log.Information += string.Format(Resources.GetString("RESOLUTION_CheckIISFilters"), ISWEBSITENAME, PRODUCT_KEY) + Environment.NewLine;
-                                // Stops after the first filter collection has been reported. The
-                                // child skipped by the break is not closed here.
+                                // Stops after the first filter collection has been reported.
+                                child.Close();
                                 break;}}
                         child.Close();}}
                 catch (Exception e){

@@ -67,6 +67,8 @@ using System;
                             Message = string.Format(Resources.GetString("CheckIISIPAddress_Message"), m_strIISWebsiteName);
                             ToolTip = string.Format(Resources.GetString("CheckIISIPAddress_ToolTip"), m_strIISWebsiteName);}}}
                 catch (Exception e){
+                    Result = ErrorCodes.ERROR_INSTALL_FAILURE;
+                    Message = Resources.GetString("DirectoryEntry_Exception");
                     ErrorLogItem log = new ErrorLogItem();
                     log.Title = Resources.GetString("Exception");
                     log.Message = e.Message;

@@ -38,7 +38,7 @@ using System;
                 try{
                     folder = new DirectoryEntry(string.Format("IIS://LocalHost/W3SVC/{0}/ROOT", Arguments.Instance.GetValue(string.Empty, "IISWEBSITEID")));
                     // An empty Path property throws, and the catch reports it as a missing folder.
-                    virtualDirPath = folder.Properties["Path"][0].ToString();
+                    virtualDirPath = Environment.ExpandEnvironmentVariables(folder.Properties["Path"][0].ToString());
                     Log.Information += string.Format(Resources.GetString("LOG_IISDefaultRootDir"), IISWEBSITENAME, virtualDirPath) + Environment.NewLine;
                     if (!System.IO.Directory.Exists(virtualDirPath)){
                         Result = ErrorCodes.ERROR_INSTALL_FAILURE;

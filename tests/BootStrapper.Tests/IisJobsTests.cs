@@ -50,12 +50,12 @@ namespace BootStrapper.Tests
 		}
 
 		[Fact]
-		public void IISIPAddressPassesWhenTheBindingsCannotBeRead()
+		public void IISIPAddressFailsWhenTheBindingsCannotBeRead()
 		{
 			Iis(6);
 			IISIPAddress check = new IISIPAddress();
-			Assert.Equal(ErrorCodes.SUCCESS, check.Execute());
-			Assert.Equal(string.Empty, check.Message);
+			Assert.Equal(ErrorCodes.ERROR_INSTALL_FAILURE, check.Execute());
+			Assert.Equal(Resources.GetString("DirectoryEntry_Exception"), check.Message);
 		}
 
 		[Fact]

@@ -101,6 +101,7 @@ namespace BootStrapper.Tests
 		[InlineData(typeof(IISConnectionTimeOut), 0, ErrorCodes.IIS_ISNT_INSTALLED, "")]
 		[InlineData(typeof(IISDefaultPort), 0, ErrorCodes.IIS_ISNT_INSTALLED, "")]
 		[InlineData(typeof(IISAnonymousAuth), 10, ErrorCodes.FAILURE, NoMetabase)]
+		[InlineData(typeof(IISAutodeskDMMissing), 7, ErrorCodes.FAILURE, NoMetabase)]
 		[InlineData(typeof(IISAutodeskDMMissing), 10, ErrorCodes.FAILURE, NoMetabase)]
 		[InlineData(typeof(IISAutodeskPLMExistence), 10, ErrorCodes.FAILURE, NoMetabase)]
 		[InlineData(typeof(IISConnectionTimeOut), 10, ErrorCodes.FAILURE, NoMetabase)]
@@ -151,6 +152,29 @@ namespace BootStrapper.Tests
 			IISAutodeskDMMissing check = new IISAutodeskDMMissing();
 			Assert.Equal(expected, check.Execute());
 			Assert.Equal(message, check.Message);
+		}
+
+		/// <summary>
+		/// Without the PLM key, or without the site name under its Install key, the setup's site
+		/// name is looked for.
+		/// </summary>
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void IISAutodeskDMMissingTakesTheSetupsSiteWithoutThePlmSiteName(bool plmKey)
+		{
+			Iis(6);
+			Site("Default Web Site", true, 80);
+			if (plmKey)
+			{
+				Reg(@"SOFTWARE\Autodesk\PLM", "CurVersion", "5.0");
+				Reg(@"SOFTWARE\Autodesk\PLM\5.0\Install", null, null);
+			}
+			Ini("IISWEBSITEID=1\nIISWEBSITENAME=Default Web Site\n[MSDE]\nAUTODESKVIRTUALDIR=AutodeskDM");
+
+			IISAutodeskDMMissing check = new IISAutodeskDMMissing();
+			Assert.Equal(ErrorCodes.SUCCESS, check.Execute());
+			Assert.Equal("", check.Message);
 		}
 
 		[Theory]
