@@ -38,9 +38,9 @@ namespace BootStrapper
 
         public override bool Check()
         {
-            // Either marker alone skips the step; the base check runs only when neither is
-            // present.
-            if (this.m_bWSE2RegKeyFound || this.m_bWSE2AssemFound)
+            // Both markers skip the step; with only one of them the step runs as the repair
+            // the constructor prepared, and with neither the base check decides.
+            if (this.m_bWSE2RegKeyFound && this.m_bWSE2AssemFound)
             {
                 return false;
             }

@@ -61,20 +61,17 @@ namespace BootStrapper.Tests
 		}
 
 		[Theory]
-		[InlineData(null, true)]
-		[InlineData(2, true)]
-		[InlineData("2.0", false)]
-		public void WSERunsUnlessItsRegistryStringIsThere(object version, bool needed)
+		[InlineData(null, "/i")]
+		[InlineData(2, "/i")]
+		[InlineData("2.0", " /fa ")]
+		public void WSEInstallsOrWithOnlyItsRegistryStringRepairs(object version, string mode)
 		{
 			Ini("[WSE]\nINSTALL_CMD=/bin/echo\nINSTALL_CMD_ARGS=/i wse.msi\nREGISTRY=SOFTWARE\\Microsoft\\WSE\\2.0\nREGISTRYVAR=Version");
 			if (version != null)
 				Reg(@"SOFTWARE\Microsoft\WSE\2.0", "Version", version);
 			WSE install = new WSE();
-			Assert.Equal(needed, install.Check());
-			if (needed)
-				Assert.Equal("WSE: /bin/echo /norestart /i wse.msi", Install(install));
-			else
-				Assert.Equal("/norestart  /fa  wse.msi", install.Args);
+			Assert.True(install.Check());
+			Assert.Equal("WSE: /bin/echo /norestart " + mode + " wse.msi", Install(install));
 		}
 
 		[Fact]
