@@ -156,7 +156,7 @@ namespace BootStrapper
 
                 //get the file name
                 string[] logfiles = Directory.GetFiles(Path.GetDirectoryName(logFilePath), Path.GetFileName(logFilePath));
-                Array.Sort(logfiles, (a, b) => File.GetLastWriteTime(a).CompareTo(File.GetLastWriteTime(b)));
+                Array.Sort(Array.ConvertAll(logfiles, File.GetLastWriteTime), logfiles);
 
                 // With no matching log files nothing is copied and the check still succeeds.
                 if (logfiles.Length > 0)
@@ -434,9 +434,12 @@ namespace BootStrapper
                     // Opening the 64-bit view reads the same keys whether the process runs as
                     // 32-bit or 64-bit.
                     RegistryKey plmRegKey = LocalMachine64.OpenSubKey(@"SOFTWARE\Autodesk\PLM");
-                    object plmCurVersion = null == plmRegKey ? null : plmRegKey.GetValue("CurVersion");
+                    object plmCurVersion = null;
                     if (null != plmRegKey)
+                    {
+                        plmCurVersion = plmRegKey.GetValue("CurVersion");
                         plmRegKey.Close();
+                    }
 
                     // The per-version Install key is preferred; when it, its value or the PLM key
                     // above is absent the site name passed in the arguments is used.

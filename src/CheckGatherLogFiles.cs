@@ -135,7 +135,7 @@ namespace BootStrapper
                 // splits the pattern into folder and wildcard. No matching files is not treated as
                 // a failure.
                 string[] arrLogFileNames = Directory.GetFiles(Path.GetDirectoryName(strServerLogFilePath), Path.GetFileName(strServerLogFilePath));
-                Array.Sort(arrLogFileNames, (a, b) => File.GetLastWriteTime(a).CompareTo(File.GetLastWriteTime(b)));
+                Array.Sort(Array.ConvertAll(arrLogFileNames, File.GetLastWriteTime), arrLogFileNames);
                 if (arrLogFileNames.Length > 0)
                 {
                     Utility.LogMessage(Resources.GetString("LOG_ServerLogFileNames"));

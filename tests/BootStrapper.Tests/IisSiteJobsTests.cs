@@ -56,8 +56,9 @@ namespace BootStrapper.Tests
 				+ "\" /><add key=\"logfileextension\" value=\".log\" /></logging></connectivity.core></configuration>");
 			foreach (int day in new[] { 3, 4, 1, 2 })
 			{
-				File.WriteAllText(Path.Combine(serverLogs, "vault_2024010" + day + ".log"), "day " + day);
-				File.SetLastWriteTime(Path.Combine(serverLogs, "vault_2024010" + day + ".log"), new DateTime(2024, 1, day));
+				string log = Path.Combine(serverLogs, "vault_2024010" + day + ".log");
+				File.WriteAllText(log, "day " + day);
+				File.SetLastWriteTime(log, new DateTime(2024, 1, day));
 			}
 			File.WriteAllText(Path.Combine(serverLogs, "other.log"), "not a server log");
 			Reg(ServerKey, "InstallLocation", install);
