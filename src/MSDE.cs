@@ -20,9 +20,7 @@ namespace BootStrapper
 
 			// Set the SAPWD
             string password = Arguments.Instance.GetValue("MSDE", "EDM_MSDE_SAPWD");
-            if (password != string.Empty)
-				password = password;
-			else
+            if (password == string.Empty)
 				password = "SA_PASSWORD_PLACEHOLDER";
 			// The whole SAPWD argument is listed in AsterisksOutList so it can be masked.
 			string argToMask = " SAPWD=\"" + password + "\"";
@@ -90,10 +88,6 @@ namespace BootStrapper
 			if (instName == null || instName.Length == 0)
 			{
 				instName = "AUTODESKVAULT";
-			}
-			else
-			{
-				instName = instName;
 			}
 			return instName.ToUpper();
 		}

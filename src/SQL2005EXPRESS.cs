@@ -32,9 +32,7 @@ namespace BootStrapper
 
 				// Set the SAPWD
 				string password = Arguments.Instance.GetValue("SQL2005EXPRESS", "EDM_MSDE_SAPWD");
-				if (password != string.Empty)
-					password = password;
-				else
+				if (password == string.Empty)
 					password = "SA_PASSWORD_PLACEHOLDER";
 				// Only the new-instance path passes SAPWD. The upgrade path passes no password.
 				string argToMask = " SAPWD=\"" + password + "\"";
@@ -75,10 +73,6 @@ namespace BootStrapper
 			if (instName == null || instName.Length == 0)
 			{
 				instName = "AUTODESKVAULT";
-			}
-			else
-			{
-				instName = instName;
 			}
 
 			return instName.ToUpper();
