@@ -30,7 +30,7 @@ namespace BootStrapper
             this.m_bWSE2AssemFound = Assembly.LoadWithPartialName("Microsoft.Web.Services2") != null;
             // True only when exactly one of the registry value and the assembly is present; the
             // second clause just says at least one was found.
-            if ((this.m_bWSE2RegKeyFound != this.m_bWSE2AssemFound) & ((((this.m_bWSE2RegKeyFound ? 1 : 0) | (this.m_bWSE2AssemFound ? 1 : 0)) ^ 1) == 0))
+            if ((this.m_bWSE2RegKeyFound != this.m_bWSE2AssemFound) & (this.m_bWSE2RegKeyFound | this.m_bWSE2AssemFound))
             {
                 base.Args = base.Args.Replace("/i", " /fa ");
             }
