@@ -377,15 +377,15 @@ namespace BootStrapper
 							string strDataDir = GetSQLDataDirFromReg();
 							if (strDataDir != string.Empty)
 							{
-								string strKVMLdf = Path.Combine(strDataDir, Path.Combine("Data", "KnowledgeVaultMaster.mdf"));
+								string strKVMMdf = Path.Combine(strDataDir, Path.Combine("Data", "KnowledgeVaultMaster.mdf"));
 								string strKVMLog = Path.Combine(strDataDir, Path.Combine("Data", "KnowledgeVaultMaster_log.ldf"));
-								if (File.Exists(strKVMLdf) || File.Exists(strKVMLog))
+								if (File.Exists(strKVMMdf) || File.Exists(strKVMLog))
 								{
 									bKVMExisting = true;
 									Result = ErrorCodes.ValidationFailed;
 									Message = Resources.GetString("ExistingKVMData_Message");
-									Utility.LogMessage(string.Format(Resources.GetString("LOG_ExistingKVMData"), strKVMLdf, strKVMLog));
-									Utility.LogMessage(string.Format(Resources.GetString("RESOLUTION_ExistingKVMData"), strKVMLdf, strKVMLog));
+									Utility.LogMessage(string.Format(Resources.GetString("LOG_ExistingKVMData"), strKVMMdf, strKVMLog));
+									Utility.LogMessage(string.Format(Resources.GetString("RESOLUTION_ExistingKVMData"), strKVMMdf, strKVMLog));
 								}
 							}
 
@@ -401,15 +401,15 @@ namespace BootStrapper
 							{
 								// When strDataDir is empty, Path.Combine yields the relative path
 								// "Data\Vault.mdf", resolved against the current directory.
-								string strVaultLdf = Path.Combine(strDataDir, Path.Combine("Data", "Vault.mdf"));
+								string strVaultMdf = Path.Combine(strDataDir, Path.Combine("Data", "Vault.mdf"));
 								string strVaultLog = Path.Combine(strDataDir, Path.Combine("Data", "Vault_log.ldf"));
-								if (File.Exists(strVaultLdf) || File.Exists(strVaultLog))
+								if (File.Exists(strVaultMdf) || File.Exists(strVaultLog))
 								{
 									bVaultExisting = true;
 									Result = ErrorCodes.ValidationFailed;
 									Message = Resources.GetString("ExistingVaultData_Message");
-									Utility.LogMessage(string.Format(Resources.GetString("LOG_ExistingVaultData"), strVaultLdf, strVaultLog));
-									Utility.LogMessage(string.Format(Resources.GetString("RESOLUTION_ExistingVaultData"), strVaultLdf, strVaultLog));
+									Utility.LogMessage(string.Format(Resources.GetString("LOG_ExistingVaultData"), strVaultMdf, strVaultLog));
+									Utility.LogMessage(string.Format(Resources.GetString("RESOLUTION_ExistingVaultData"), strVaultMdf, strVaultLog));
 								}
 							}
 
