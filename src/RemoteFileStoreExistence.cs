@@ -55,13 +55,13 @@ namespace BootStrapper
                 foreach (ManagementObject WmiObject in searcher.Get())
                 {
                     String devName = WmiObject["DeviceID"].ToString();
-                    String ntfsPath = Convert.ToString(WmiObject["ProviderName"]).Trim();
+                    String providerName = Convert.ToString(WmiObject["ProviderName"]).Trim();
                     
                     if (devName.ToUpper().Equals(rootdrivename.ToUpper()))
                     {
                         // Replace swaps every occurrence of the drive string, e.g. "Z:\Vault" with
                         // Z: mapped to "\\srv\share" gives "\\srv\share\Vault".
-                        strUNCPath = strGivenPath.Replace(rootdrivename, ntfsPath);
+                        strUNCPath = strGivenPath.Replace(rootdrivename, providerName);
                         break;
                     }
                 }
