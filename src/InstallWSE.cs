@@ -16,61 +16,61 @@ namespace BootStrapper
 			// Read once here; Check reuses this value instead of reading the registry again.
 			m_regKey = RegistryUtil.GetValue(RegistryUtil.Root.LocalMachine, Utility.Arguments.GetValue(IniUtil.WSESECTION, "WSEREG"), Utility.Arguments.GetValue(IniUtil.WSESECTION, "WSEVAR")) as string;
 
-            bool msiInstalled = false;
+            bool msiMissing = false;
             try
             {
                 MsiWrapper.MsiInstallState installState;
                 installState = MsiWrapper.MsiQueryProductState(Utility.Arguments.GetValue(IniUtil.WSESECTION, "WSEPRODUCTCODE"));
-                // Despite its name, msiInstalled ends up true when the product is not installed or
+                // msiMissing ends up true when the product is not installed or
                 // when the query throws.
                 if (installState==MsiWrapper.MsiInstallState.Installed)
                 {
-                     msiInstalled = false;
+                     msiMissing = false;
                 }
                 else
                 {
-                     msiInstalled = true;
+                     msiMissing = true;
                 }
             }
             catch (Exception)
             {
-                msiInstalled = true;
+                msiMissing = true;
             }
 
-			bool regInstalled = false;
-			// regInstalled is true when the registry value is absent.
+			bool regMissing = false;
+			// regMissing is true when the registry value is absent.
 			if (m_regKey != null)
 			{
-				regInstalled = false;
+				regMissing = false;
 			}
 			else
 			{
-				regInstalled = true;
+				regMissing = true;
 			}
 
-			bool binaryInstalled = false;
-			if (!msiInstalled && !regInstalled)
+			bool binaryMissing = false;
+			if (!msiMissing && !regMissing)
 			{
 				// The assembly is probed only when both the MSI and registry checks found WSE
-				// present; binaryInstalled is true when loading fails.
+				// present; binaryMissing is true when loading fails.
 				System.Reflection.Assembly wse = System.Reflection.Assembly.LoadWithPartialName("Microsoft.Web.Services2");
 				if (wse == null)
 				{
-					binaryInstalled = true;
+					binaryMissing = true;
 				}
 				else
 				{
-					binaryInstalled = false;
+					binaryMissing = false;
 				}
 			}
             
 			this.Command = Utility.Arguments.GetValue(IniUtil.WSESECTION, "WSECOMMAND" );
 			this.Args = "/norestart " + Utility.Arguments.GetValue(IniUtil.WSESECTION, "WSEARGS" ) + " /l*v \"" + Utility.CreateLogFileName("WSE") + "\"";
 
-			if (regInstalled || binaryInstalled)
+			if (regMissing || binaryMissing)
 			{
 				// 1 of the 2 was valid..
-				if (!regInstalled || !binaryInstalled)
+				if (!regMissing || !binaryMissing)
 				{
 					this.Args = this.Args.Replace("/i", " /fa " );
 				}
@@ -83,51 +83,51 @@ namespace BootStrapper
 		// Check method for WSE
 		public override bool Check()
 		{
-			bool msiInstalled = false;
+			bool msiMissing = false;
 			try
 			{
 				MsiWrapper.MsiInstallState installState;
 				installState = MsiWrapper.MsiQueryProductState(Utility.Arguments.GetValue(IniUtil.WSESECTION, "WSEPRODUCTCODE"));
 				if (installState==MsiWrapper.MsiInstallState.Installed)
 				{
-					msiInstalled = false;
+					msiMissing = false;
 				}
 				else
 				{
-					msiInstalled = true; 
+					msiMissing = true; 
 				}
 			}
 			catch (Exception)
 			{
-				msiInstalled = true;
+				msiMissing = true;
 			}
 
-			bool regInstalled = false;
+			bool regMissing = false;
 			if (m_regKey != null)
 			{
-				regInstalled = false;
+				regMissing = false;
 			}
 			else
 			{
-				regInstalled = true;
+				regMissing = true;
 			}
 
-			bool binaryInstalled = false;
-			if (!msiInstalled && !regInstalled)
+			bool binaryMissing = false;
+			if (!msiMissing && !regMissing)
 			{
 				System.Reflection.Assembly wse = System.Reflection.Assembly.LoadWithPartialName("Microsoft.Web.Services2");
 				if (wse == null)
 				{
-					binaryInstalled = true;
+					binaryMissing = true;
 				}
 				else
 				{
-					binaryInstalled = false;
+					binaryMissing = false;
 				}
 			}
 
 			// Returns true when any one of the three probes indicates WSE is missing.
-			if (regInstalled == false && binaryInstalled == false && msiInstalled == false)
+			if (regMissing == false && binaryMissing == false && msiMissing == false)
 			{
 				return false;
 			}
