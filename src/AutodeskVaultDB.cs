@@ -45,7 +45,7 @@ namespace BootStrapper
 
         protected override ErrorCodes Run()
         {
-            Result = 0;
+            Result = ErrorCodes.SUCCESS;
 
             // A remote server cannot be started from here, so an unavailable connection fails at
             // once with ERROR_SA_LOGIN_FAILED.
