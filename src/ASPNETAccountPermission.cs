@@ -315,22 +315,22 @@ namespace BootStrapper
                 foreach (ManagementObject managementObject in managementObjectSearcher.Get())
                 {
                     AppPoolIdentityType = Convert.ToInt32(managementObject["AppPoolIdentityType"]);
-                    if (AppPoolIdentityType == 0)
+                    if (AppPoolIdentityType == LOCALSYSTEM)
                     {
                         appPoolSIDType = WellKnownSidType.LocalSystemSid;
                         AppPoolIdentity = GetWellKnownWindowsAccountName(appPoolSIDType);
                     }
-                    else if (AppPoolIdentityType == 1)
+                    else if (AppPoolIdentityType == LOCALSERVICE)
                     {
                         appPoolSIDType = WellKnownSidType.LocalServiceSid;
                         AppPoolIdentity = GetWellKnownWindowsAccountName(appPoolSIDType);
                     }
-                    else if (AppPoolIdentityType == 2)
+                    else if (AppPoolIdentityType == NETWORKSERVICE)
                     {
                         appPoolSIDType = WellKnownSidType.NetworkServiceSid;
                         AppPoolIdentity = GetWellKnownWindowsAccountName(appPoolSIDType);
                     }
-                    else if (AppPoolIdentityType == 3)
+                    else if (AppPoolIdentityType == SPECIFICUSER)
                     {
                         appPoolSIDType = null;
                         if (managementObject["WAMUserName"] != null)
