@@ -236,7 +236,7 @@ namespace BootStrapper
             // LsaEnumerateAccountRights returns a contiguous array of LSA_UNICODE_STRING structs.
             // Entry i starts at RightsList + i * sizeof(struct). On a 64-bit process the struct is
             // 16 bytes, so entry 2 starts 32 bytes in.
-            for (int i = 0; i < (long)CountOfRights; i++)
+            for (int i = 0; i < CountOfRights; i++)
             {
                 LSA_UNICODE_STRING currRight = (LSA_UNICODE_STRING)Marshal.PtrToStructure(IntPtr.Add(RightsList, i * Marshal.SizeOf(typeof(LSA_UNICODE_STRING))), typeof(LSA_UNICODE_STRING));
                 Rights[i] = currRight.ToString();
@@ -665,7 +665,7 @@ namespace BootStrapper
                 Sid sid = new Sid((string)account);
                 if (this.IsExistAccessType(aclList, sid.SidString))
                 {
-                    Acl acl = (Acl)GetAclFromAclList(aclList, sid.SidString);
+                    Acl acl = GetAclFromAclList(aclList, sid.SidString);
                     if (accessType == AccessType.Read)
                     {
                         for (int i = 0; i < Read.Length; i++)
