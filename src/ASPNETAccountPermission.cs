@@ -392,14 +392,14 @@ namespace BootStrapper
                 UIntPtr key;
                 int samDesired = KEY_READ | KEY_WOW64_64KEY;
                 StringBuilder sb = new StringBuilder(1024);
-                uint pReserved = 0; ;
+                uint pType = 0; ;
                 uint pcbData = 1024;
                 // KEY_WOW64_64KEY makes a 32-bit process read the 64-bit registry view, so
                 // InstallRoot points at the native framework folder. If the key cannot be opened,
                 // ConfigPath stays null and Load throws.
                 if (RegOpenKeyEx(HKLM, @"SOFTWARE\Microsoft\.NETFramework", 0, samDesired, out key) == ERROR_SUCCESS)
                 {
-                    RegQueryValueEx(key, "InstallRoot", 0, out pReserved, sb, ref pcbData);
+                    RegQueryValueEx(key, "InstallRoot", 0, out pType, sb, ref pcbData);
                     // InstallRoot is expected to end with a backslash. The version folder name is
                     // appended directly to it.
                     ConfigPath = sb.ToString() + "v4.0.30319\\CONFIG\\machine.config";
@@ -751,7 +751,7 @@ namespace BootStrapper
             UIntPtr key;
             int samDesired = KEY_READ|KEY_WOW64_64KEY; 
             StringBuilder sb = new StringBuilder(1024);
-            uint pReserved= 0;;
+            uint pType= 0;;
             uint pcbData = 1024;
             try
             {
@@ -761,7 +761,7 @@ namespace BootStrapper
  
                 if (RegOpenKeyEx(HKLM, @"SOFTWARE\Microsoft\.NETFramework", 0, samDesired, out key) == ERROR_SUCCESS)
                 {
-                    RegQueryValueEx(key, "InstallRoot", 0, out pReserved, sb, ref pcbData);
+                    RegQueryValueEx(key, "InstallRoot", 0, out pType, sb, ref pcbData);
                     Path = sb.ToString() + "v4.0.30319\\CONFIG\\machine.config";
                     RegCloseKey(new IntPtr((long)key.ToUInt64()));
                 }
@@ -797,7 +797,7 @@ namespace BootStrapper
                         // A fresh size is used here because the earlier RegQueryValueEx call
                         // changed pcbData to the length it actually read.
                         uint pcbData2 = 1024;
-                        RegQueryValueEx(key, "Path", 0, out pReserved, sb, ref pcbData2);
+                        RegQueryValueEx(key, "Path", 0, out pType, sb, ref pcbData2);
                         // A separator is added only when the registry path lacks one, so the
                         // joined path never has a doubled or missing backslash.
                         if (sb.ToString().EndsWith("\\"))
