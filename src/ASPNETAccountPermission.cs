@@ -519,17 +519,17 @@ namespace BootStrapper
                 }
 
                 Sid AUTHENTICATEDUSER = new Sid(GROUP_SID_AUTHENTICATED_USERS);
-                string AUTHENTICATEDUSERList = AUTHENTICATEDUSER.AccountName;
-                if (AUTHENTICATEDUSERList != null && !AccountList.Contains(AUTHENTICATEDUSERList))
+                string AuthenticatedUsersAccountName = AUTHENTICATEDUSER.AccountName;
+                if (AuthenticatedUsersAccountName != null && !AccountList.Contains(AuthenticatedUsersAccountName))
                 {
-                    AccountList.Add(AUTHENTICATEDUSERList);
+                    AccountList.Add(AuthenticatedUsersAccountName);
                 }
 
                 Sid SIDEVERYONE = new Sid(SID_EVERYONE);
-                string EVERYONEList = SIDEVERYONE.AccountName;
-                if (EVERYONEList != null)
+                string EveryoneAccountName = SIDEVERYONE.AccountName;
+                if (EveryoneAccountName != null)
                 {
-                    AccountList.Add(EVERYONEList);
+                    AccountList.Add(EveryoneAccountName);
                 }
             }
             catch (XmlException e)
