@@ -888,23 +888,23 @@ namespace BootStrapper
                 }
                 Logs[6] = Resources.GetString("LOG_ASPNETAcctImpersonatePrivilege");
 
-                // Num counts the failures plus one, and each failure is numbered in the log as
+                // FailureNumber counts the failures plus one, and each failure is numbered in the log as
                 // "(1) ", "(2) ", and so on.
-                int Num = 1;
+                int FailureNumber = 1;
                 for (int i = 0; i < hasPermissions.Length; i++)
                 {
                     if (!hasPermissions[i])
                     {
                         this.Result = ErrorCodes.EnableAccountPermissionForASP;
                         this.Message = string.Format(Resources.GetString("CheckASPNETAccountPermission_Message"));
-                        this.Log.Information += "(" + Num.ToString() + ") " + Logs[i] + ".   ";
-                        Num++;
+                        this.Log.Information += "(" + FailureNumber.ToString() + ") " + Logs[i] + ".   ";
+                        FailureNumber++;
                     }
                 }
 
                 // With exactly one failure, the "(1) " prefix is removed so a single message is
                 // not numbered. This relies on the log being emptied at the start of Run.
-                if (Num == 2)
+                if (FailureNumber == 2)
                 {
                     this.Log.Information = this.Log.Information.Substring("(1) ".Length);
                 }
