@@ -65,7 +65,7 @@ namespace BootStrapper
 				
 				// On IIS 6, a zero from CheckASPNETExtensions counts as enabled without reading
 				// the filters.
-				if (iisVer == IISVer.IIS_6 && IISDotNetInterop.CheckASPNETExtensions() == 0)
+				if (iisVer == IISVer.IIS_6 && IISDotNetInterop.CheckASPNETExtensions() == ASPNETExtensionStatus.OK)
 				{
 					filterEnabled = true;
 				}
