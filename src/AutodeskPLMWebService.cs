@@ -25,7 +25,7 @@ namespace BootStrapper
 
         protected override ErrorCodes Run()
         {
-            Result = 0;
+            Result = ErrorCodes.SUCCESS;
             string autodeskVDir = Arguments.Instance.GetValue("MSDE", "AUTODESKVIRTUALDIR");
             // An unset or empty virtual directory argument falls back to "AutodeskDM".
             if ((autodeskVDir == null) || (autodeskVDir.Length == 0))
