@@ -180,7 +180,7 @@ namespace BootStrapper
                 {
                     int result = (int)iisWebService.InvokeMethod("GetCurrentMode", null);
                     // GetCurrentMode returns 1 for worker process isolation mode.
-                    if ((int)result == 1)
+                    if (result == 1)
                         IsRunningInWorkerProcIsolationMode = true;
                     else
                         IsRunningInWorkerProcIsolationMode = false;
