@@ -161,9 +161,7 @@ namespace BootStrapper
             ManagementScope objScope = new ManagementScope(objPath);
 
 
-            ManagementObject mgmtService = new ManagementObject(objScope, objPath, null);
-
-            return mgmtService;
+            return new ManagementObject(objScope, objPath, null);
         }
 
         /// <summary>
