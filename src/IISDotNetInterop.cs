@@ -94,8 +94,8 @@ namespace BootStrapper
                     uint lType = 0;
                     // Buffer size in bytes. The registry call may overwrite it with the actual
                     // data length.
-                    uint counter = 1024;
-                    RegQueryValueEx(subKey, "InstallRoot", 0, out lType, sbInstallRootValue, ref counter);
+                    uint dataSize = 1024;
+                    RegQueryValueEx(subKey, "InstallRoot", 0, out lType, sbInstallRootValue, ref dataSize);
                     dotnetFrameworkInstallRootDir = sbInstallRootValue.ToString();
                     // The handle is narrowed to IntPtr through long to fit RegCloseKey's
                     // signature.
@@ -232,8 +232,8 @@ namespace BootStrapper
                 {
                     System.Text.StringBuilder sbInstallRootValue = new System.Text.StringBuilder(1024);
                     uint lType = 0;
-                    uint counter = 1024;
-                    RegQueryValueEx(subKey, "InstallRoot", 0, out lType, sbInstallRootValue, ref counter);
+                    uint dataSize = 1024;
+                    RegQueryValueEx(subKey, "InstallRoot", 0, out lType, sbInstallRootValue, ref dataSize);
                     dotnetFrameworkInstallRootDir = sbInstallRootValue.ToString();
                     RegCloseKey((IntPtr)(long)(ulong)subKey);
                 }
