@@ -236,7 +236,7 @@ namespace BootStrapper
             // LsaEnumerateAccountRights returns a contiguous array of LSA_UNICODE_STRING structs.
             // Entry i starts at RightsList + i * sizeof(struct). On a 64-bit process the struct is
             // 16 bytes, so entry 2 starts 32 bytes in.
-            for (int i = 0; i < (long)CountOfRights; i++)
+            for (int i = 0; i < CountOfRights; i++)
             {
                 LSA_UNICODE_STRING currRight = (LSA_UNICODE_STRING)Marshal.PtrToStructure(IntPtr.Add(RightsList, i * Marshal.SizeOf(typeof(LSA_UNICODE_STRING))), typeof(LSA_UNICODE_STRING));
                 Rights[i] = currRight.ToString();
@@ -315,22 +315,22 @@ namespace BootStrapper
                 foreach (ManagementObject managementObject in managementObjectSearcher.Get())
                 {
                     AppPoolIdentityType = Convert.ToInt32(managementObject["AppPoolIdentityType"]);
-                    if (AppPoolIdentityType == 0)
+                    if (AppPoolIdentityType == LOCALSYSTEM)
                     {
                         appPoolSIDType = WellKnownSidType.LocalSystemSid;
                         AppPoolIdentity = GetWellKnownWindowsAccountName(appPoolSIDType);
                     }
-                    else if (AppPoolIdentityType == 1)
+                    else if (AppPoolIdentityType == LOCALSERVICE)
                     {
                         appPoolSIDType = WellKnownSidType.LocalServiceSid;
                         AppPoolIdentity = GetWellKnownWindowsAccountName(appPoolSIDType);
                     }
-                    else if (AppPoolIdentityType == 2)
+                    else if (AppPoolIdentityType == NETWORKSERVICE)
                     {
                         appPoolSIDType = WellKnownSidType.NetworkServiceSid;
                         AppPoolIdentity = GetWellKnownWindowsAccountName(appPoolSIDType);
                     }
-                    else if (AppPoolIdentityType == 3)
+                    else if (AppPoolIdentityType == SPECIFICUSER)
                     {
                         appPoolSIDType = null;
                         if (managementObject["WAMUserName"] != null)
@@ -392,14 +392,14 @@ namespace BootStrapper
                 UIntPtr key;
                 int samDesired = KEY_READ | KEY_WOW64_64KEY;
                 StringBuilder sb = new StringBuilder(1024);
-                uint pReserved = 0; ;
+                uint pType = 0; ;
                 uint pcbData = 1024;
                 // KEY_WOW64_64KEY makes a 32-bit process read the 64-bit registry view, so
                 // InstallRoot points at the native framework folder. If the key cannot be opened,
                 // ConfigPath stays null and Load throws.
                 if (RegOpenKeyEx(HKLM, @"SOFTWARE\Microsoft\.NETFramework", 0, samDesired, out key) == ERROR_SUCCESS)
                 {
-                    RegQueryValueEx(key, "InstallRoot", 0, out pReserved, sb, ref pcbData);
+                    RegQueryValueEx(key, "InstallRoot", 0, out pType, sb, ref pcbData);
                     // InstallRoot is expected to end with a backslash. The version folder name is
                     // appended directly to it.
                     ConfigPath = sb.ToString() + "v4.0.30319\\CONFIG\\machine.config";
@@ -519,17 +519,17 @@ namespace BootStrapper
                 }
 
                 Sid AUTHENTICATEDUSER = new Sid(GROUP_SID_AUTHENTICATED_USERS);
-                string AUTHENTICATEDUSERList = AUTHENTICATEDUSER.AccountName;
-                if (AUTHENTICATEDUSERList != null && !AccountList.Contains(AUTHENTICATEDUSERList))
+                string AuthenticatedUsersAccountName = AUTHENTICATEDUSER.AccountName;
+                if (AuthenticatedUsersAccountName != null && !AccountList.Contains(AuthenticatedUsersAccountName))
                 {
-                    AccountList.Add(AUTHENTICATEDUSERList);
+                    AccountList.Add(AuthenticatedUsersAccountName);
                 }
 
                 Sid SIDEVERYONE = new Sid(SID_EVERYONE);
-                string EVERYONEList = SIDEVERYONE.AccountName;
-                if (EVERYONEList != null)
+                string EveryoneAccountName = SIDEVERYONE.AccountName;
+                if (EveryoneAccountName != null)
                 {
-                    AccountList.Add(EVERYONEList);
+                    AccountList.Add(EveryoneAccountName);
                 }
             }
             catch (XmlException e)
@@ -665,7 +665,7 @@ namespace BootStrapper
                 Sid sid = new Sid((string)account);
                 if (this.IsExistAccessType(aclList, sid.SidString))
                 {
-                    Acl acl = (Acl)GetAclFromAclList(aclList, sid.SidString);
+                    Acl acl = GetAclFromAclList(aclList, sid.SidString);
                     if (accessType == AccessType.Read)
                     {
                         for (int i = 0; i < Read.Length; i++)
@@ -751,7 +751,7 @@ namespace BootStrapper
             UIntPtr key;
             int samDesired = KEY_READ|KEY_WOW64_64KEY; 
             StringBuilder sb = new StringBuilder(1024);
-            uint pReserved= 0;;
+            uint pType= 0;;
             uint pcbData = 1024;
             try
             {
@@ -761,7 +761,7 @@ namespace BootStrapper
  
                 if (RegOpenKeyEx(HKLM, @"SOFTWARE\Microsoft\.NETFramework", 0, samDesired, out key) == ERROR_SUCCESS)
                 {
-                    RegQueryValueEx(key, "InstallRoot", 0, out pReserved, sb, ref pcbData);
+                    RegQueryValueEx(key, "InstallRoot", 0, out pType, sb, ref pcbData);
                     Path = sb.ToString() + "v4.0.30319\\CONFIG\\machine.config";
                     RegCloseKey(new IntPtr((long)key.ToUInt64()));
                 }
@@ -797,7 +797,7 @@ namespace BootStrapper
                         // A fresh size is used here because the earlier RegQueryValueEx call
                         // changed pcbData to the length it actually read.
                         uint pcbData2 = 1024;
-                        RegQueryValueEx(key, "Path", 0, out pReserved, sb, ref pcbData2);
+                        RegQueryValueEx(key, "Path", 0, out pType, sb, ref pcbData2);
                         // A separator is added only when the registry path lacks one, so the
                         // joined path never has a doubled or missing backslash.
                         if (sb.ToString().EndsWith("\\"))
@@ -888,23 +888,23 @@ namespace BootStrapper
                 }
                 Logs[6] = Resources.GetString("LOG_ASPNETAcctImpersonatePrivilege");
 
-                // Num counts the failures plus one, and each failure is numbered in the log as
+                // FailureNumber counts the failures plus one, and each failure is numbered in the log as
                 // "(1) ", "(2) ", and so on.
-                int Num = 1;
+                int FailureNumber = 1;
                 for (int i = 0; i < hasPermissions.Length; i++)
                 {
                     if (!hasPermissions[i])
                     {
                         this.Result = ErrorCodes.EnableAccountPermissionForASP;
                         this.Message = string.Format(Resources.GetString("CheckASPNETAccountPermission_Message"));
-                        this.Log.Information += "(" + Num.ToString() + ") " + Logs[i] + ".   ";
-                        Num++;
+                        this.Log.Information += "(" + FailureNumber.ToString() + ") " + Logs[i] + ".   ";
+                        FailureNumber++;
                     }
                 }
 
                 // With exactly one failure, the "(1) " prefix is removed so a single message is
                 // not numbered. This relies on the log being emptied at the start of Run.
-                if (Num == 2)
+                if (FailureNumber == 2)
                 {
                     this.Log.Information = this.Log.Information.Substring("(1) ".Length);
                 }

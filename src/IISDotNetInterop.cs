@@ -94,8 +94,8 @@ namespace BootStrapper
                     uint lType = 0;
                     // Buffer size in bytes. The registry call may overwrite it with the actual
                     // data length.
-                    uint counter = 1024;
-                    RegQueryValueEx(subKey, "InstallRoot", 0, out lType, sbInstallRootValue, ref counter);
+                    uint dataSize = 1024;
+                    RegQueryValueEx(subKey, "InstallRoot", 0, out lType, sbInstallRootValue, ref dataSize);
                     dotnetFrameworkInstallRootDir = sbInstallRootValue.ToString();
                     // The handle is narrowed to IntPtr through long to fit RegCloseKey's
                     // signature.
@@ -161,9 +161,7 @@ namespace BootStrapper
             ManagementScope objScope = new ManagementScope(objPath);
 
 
-            ManagementObject mgmtService = new ManagementObject(objScope, objPath, null);
-
-            return mgmtService;
+            return new ManagementObject(objScope, objPath, null);
         }
 
         /// <summary>
@@ -180,7 +178,7 @@ namespace BootStrapper
                 {
                     int result = (int)iisWebService.InvokeMethod("GetCurrentMode", null);
                     // GetCurrentMode returns 1 for worker process isolation mode.
-                    if ((int)result == 1)
+                    if (result == 1)
                         IsRunningInWorkerProcIsolationMode = true;
                     else
                         IsRunningInWorkerProcIsolationMode = false;
@@ -234,8 +232,8 @@ namespace BootStrapper
                 {
                     System.Text.StringBuilder sbInstallRootValue = new System.Text.StringBuilder(1024);
                     uint lType = 0;
-                    uint counter = 1024;
-                    RegQueryValueEx(subKey, "InstallRoot", 0, out lType, sbInstallRootValue, ref counter);
+                    uint dataSize = 1024;
+                    RegQueryValueEx(subKey, "InstallRoot", 0, out lType, sbInstallRootValue, ref dataSize);
                     dotnetFrameworkInstallRootDir = sbInstallRootValue.ToString();
                     RegCloseKey((IntPtr)(long)(ulong)subKey);
                 }
