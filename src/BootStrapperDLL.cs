@@ -298,18 +298,18 @@ namespace BootStrapper
             Result = ErrorCodes.SUCCESS;
 
             DirectoryEntry directoryItem = null;
-            IISVer imisVersion = OperatingSystemInfo.GetIISVersion();
+            IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
 
             //Check if IIS is installed.
-            if (imisVersion == IISVer.IIS_ISNT_INSTALLED || imisVersion == IISVer.IIS_ISNT_ENABLED)
+            if (iisVersion == IISVer.IIS_ISNT_INSTALLED || iisVersion == IISVer.IIS_ISNT_ENABLED)
             {
                 Result = ErrorCodes.IIS_ISNT_INSTALLED;
             }
-            else if (imisVersion >= IISVer.IIS5)
+            else if (iisVersion >= IISVer.IIS5)
             {
                 // Versions above IIS 6 are read through metabase compatibility, so a failed access
                 // check ends the check with the specific help page.
-                if (imisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+                if (iisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
                 {
                     Result = ErrorCodes.FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
@@ -397,15 +397,15 @@ namespace BootStrapper
             bool existingWebsite = false;
 
             DirectoryEntry rootItem = null;
-            IISVer imisVersion = OperatingSystemInfo.GetIISVersion();
+            IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
             //Check if IIS is installed.
-            if (imisVersion == IISVer.IIS_ISNT_INSTALLED || imisVersion == IISVer.IIS_ISNT_ENABLED)
+            if (iisVersion == IISVer.IIS_ISNT_INSTALLED || iisVersion == IISVer.IIS_ISNT_ENABLED)
             {
                 Result = ErrorCodes.IIS_ISNT_INSTALLED;
             }
-            else if (imisVersion >= IISVer.IIS5)
+            else if (iisVersion >= IISVer.IIS5)
             {
-                if (imisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+                if (iisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
                 {
                     Result = ErrorCodes.FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
@@ -547,15 +547,15 @@ namespace BootStrapper
             Result = ErrorCodes.SUCCESS;
 
             DirectoryEntry rootItem = null;
-            IISVer imisVersion = OperatingSystemInfo.GetIISVersion();
+            IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
             //Check if IIS is installed.
-            if (imisVersion == IISVer.IIS_ISNT_INSTALLED || imisVersion == IISVer.IIS_ISNT_ENABLED)
+            if (iisVersion == IISVer.IIS_ISNT_INSTALLED || iisVersion == IISVer.IIS_ISNT_ENABLED)
             {
                 Result = ErrorCodes.IIS_ISNT_INSTALLED;
             }
-            else if (imisVersion >= IISVer.IIS5)
+            else if (iisVersion >= IISVer.IIS5)
             {
-                if (imisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+                if (iisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
                 {
                     Result = ErrorCodes.FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
@@ -642,9 +642,9 @@ namespace BootStrapper
             Log.Information = string.Empty;
             Result = ErrorCodes.SUCCESS;
 
-            IISVer imisVersion = OperatingSystemInfo.GetIISVersion();
+            IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
             //Check if IIS is installed.
-            if (imisVersion == IISVer.IIS_ISNT_INSTALLED || imisVersion == IISVer.IIS_ISNT_ENABLED)
+            if (iisVersion == IISVer.IIS_ISNT_INSTALLED || iisVersion == IISVer.IIS_ISNT_ENABLED)
             {
                 Result = ErrorCodes.IIS_ISNT_INSTALLED;
                 return Result;
@@ -653,7 +653,7 @@ namespace BootStrapper
             // Every IIS version above IIS 6 needs metabase access through DirectoryEntry; without
             // it the ConnectionTimeout read below cannot succeed, so the check stops early with a
             // specific help page.
-            if(imisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+            if(iisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
             {
                 Result = ErrorCodes.FAILURE;
                 HelpKeyword = "HELPID_VistaIIS7.htm";
@@ -790,16 +790,16 @@ namespace BootStrapper
             Result = ErrorCodes.SUCCESS;
 
             //Check if IIS has been installed and user is running administrator
-            IISVer imisVersion = OperatingSystemInfo.GetIISVersion();
+            IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
 
             //Check if IIS is installed.
-            if (imisVersion == IISVer.IIS_ISNT_INSTALLED || imisVersion == IISVer.IIS_ISNT_ENABLED)
+            if (iisVersion == IISVer.IIS_ISNT_INSTALLED || iisVersion == IISVer.IIS_ISNT_ENABLED)
             {
                 Result = ErrorCodes.IIS_ISNT_INSTALLED;
             }
-            else if (imisVersion >= IISVer.IIS5)
+            else if (iisVersion >= IISVer.IIS5)
             {
-                if (imisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+                if (iisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
                 {
                     Result = ErrorCodes.FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
