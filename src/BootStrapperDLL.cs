@@ -498,13 +498,13 @@ namespace BootStrapper
                     ToolTip = string.Format(Resources.GetString("CheckIISAutodeskDMMissing_ToolTip"), vdirName, Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"));
                     Log.Information += string.Format(Resources.GetString("RESOLUTION_CheckIISAutodeskDMMissing"), vdirName, Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"));
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     ErrorLogItem error = new ErrorLogItem();
                     error.Title = Resources.GetString("Exception");
-                    error.Message = ex2.Message;
-                    error.Trace = ex2.StackTrace;
-                    Log.Information += ex2.Message;
+                    error.Message = ex.Message;
+                    error.Trace = ex.StackTrace;
+                    Log.Information += ex.Message;
                     LogUtil.Instance.WriteMessage(error);
                 }
                 finally
@@ -592,13 +592,13 @@ namespace BootStrapper
                 catch (COMException)
                 {
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     ErrorLogItem error = new ErrorLogItem();
                     error.Title = Resources.GetString("Exception");
-                    error.Message = ex2.Message;
-                    error.Trace = ex2.StackTrace;
-                    Log.Information += ex2.Message;
+                    error.Message = ex.Message;
+                    error.Trace = ex.StackTrace;
+                    Log.Information += ex.Message;
                     LogUtil.Instance.WriteMessage(error);
                 }
                 finally
