@@ -572,7 +572,7 @@ namespace BootStrapper
                 }
 
                 string vdirName = Arguments.Instance.GetValue("MSDE", "AUTODESKVIRTUALDIR");
-                string productName = Arguments.Instance.GetValue(string.Empty, "IISWEBSITENAME");
+                string websiteName = Arguments.Instance.GetValue(string.Empty, "IISWEBSITENAME");
                 if (null == vdirName || 0 == vdirName.Length)
                     vdirName = "AutodeskDM";
 
@@ -584,7 +584,7 @@ namespace BootStrapper
                     if (rootItem != null && rootItem.NativeObject != null && rootItem.Properties.Count > 0) 
                     {
                             Result = ErrorCodes.FAILURE;
-                            Message = string.Format(Resources.GetString("CheckIISAutodeskPLMExistence_Message"), vdirName, productName);
+                            Message = string.Format(Resources.GetString("CheckIISAutodeskPLMExistence_Message"), vdirName, websiteName);
                             ToolTip = string.Format(Resources.GetString("CheckIISAutodeskPLMExistence_ToolTip"), vdirName, Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"));
                             Log.Information += string.Format(Resources.GetString("RESOLUTION_CheckIISAutodeskPLMExistence"), vdirName, Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"));
                     }
