@@ -818,8 +818,8 @@ namespace BootStrapper
                     return Result;
                 }
 
-                string strServerDefine = string.Empty;
-                Boolean bFindServerHeader = false;
+                string strServer = string.Empty;
+                Boolean bSuccessfulResp = false;
                 HttpWebResponse resp = null;
 
                 // Make url like "https://localhost:6060/" and "http://localhost:6060/"
@@ -859,7 +859,7 @@ namespace BootStrapper
                     Log.Information += "\t Server=" + resp.Server + Environment.NewLine;
                     Log.Information += "\t StatusCode=" + resp.StatusCode + Environment.NewLine;
 
-                    strServerDefine = resp.Server;
+                    strServer = resp.Server;
                     // Found (302) counts as a valid answer together with the 2xx codes and
                     // Continue; any other status still lets the Server header be inspected below.
                     if (resp.StatusCode == HttpStatusCode.Accepted ||
@@ -870,7 +870,7 @@ namespace BootStrapper
                         resp.StatusCode == HttpStatusCode.PartialContent ||
                         resp.StatusCode == HttpStatusCode.OK)
                     {
-                        bFindServerHeader = true;
+                        bSuccessfulResp = true;
                     }
                     resp.Close();
                 }
@@ -886,28 +886,28 @@ namespace BootStrapper
                         resp = we.Response as HttpWebResponse;
                         if (resp != null)
                         {
-                            strServerDefine = resp.Server;
+                            strServer = resp.Server;
                             resp.Close();
                         }
                     }
                 }
 
                 // No response or no Server header means nothing answered on the port.
-                if (resp == null || strServerDefine == null || strServerDefine.Length == 0)
+                if (resp == null || strServer == null || strServer.Length == 0)
                 {
                     Result = ErrorCodes.FAILURE;
                     Message = string.Format(Resources.GetString("CheckIISDefaultPort_IIS_Message"), DefaultPort);
                     ToolTip = string.Format(Resources.GetString("CheckIISDefaultPort_IIS_ToolTip"), m_strIISWebsiteName, DefaultPort);
                     Log.Information += string.Format(Resources.GetString("RESOLUTION_IISNotResponding"), m_strIISWebsiteName, DefaultPort) + Environment.NewLine;
                 }
-                else if (strServerDefine.ToUpper().IndexOf("IIS") < 0)
+                else if (strServer.ToUpper().IndexOf("IIS") < 0)
                 {
                     Result = ErrorCodes.FAILURE;
                     Message = Resources.GetString("CheckIISDefaultPort_NOIIS_Message");
                     ToolTip = Resources.GetString("CheckIISDefaultPort_NOIIS_ToolTip");
                     Log.Information += string.Format(Resources.GetString("RESOLUTION_DifferentWebServer"), m_nPort.ToString(), Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"), m_strIISWebsiteName) + Environment.NewLine;
                 }
-                else if (bFindServerHeader == false)
+                else if (bSuccessfulResp == false)
                 {
                     Result = ErrorCodes.DATAPROVISIONING_FAILED;
                     Message = Resources.GetString("CheckIISDefaultPort_BadResp_Message");
