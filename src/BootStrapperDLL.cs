@@ -707,13 +707,11 @@ namespace BootStrapper
             DirectoryEntry Dir = new DirectoryEntry(metabasePath);
             PropertyValueCollection propertyValue = Dir.Properties[propertyName];
             string strOldValue = propertyValue.Value.ToString();
-            string strNewVal = newValue as string;
-            object dirVal = strNewVal;
             // The property is cleared before adding the new value so the collection ends up
             // holding exactly one entry; adding without clearing would leave the old value
             // alongside the new one.
             propertyValue.Clear();
-            propertyValue.Add(dirVal);
+            propertyValue.Add(newValue);
             // Nothing is written to the metabase until CommitChanges; if it throws, the catch
             // below overwrites the result and message set by Run.
             Dir.CommitChanges();
