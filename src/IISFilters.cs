@@ -22,10 +22,10 @@ using System;
             Result = ErrorCodes.SUCCESS;
             IISVer version = OperatingSystemInfo.GetIISVersion();
             if (version == IISVer.NOT_INSTALLED || version == IISVer.VERSION2) Result = ErrorCodes.ERROR_INSTALL_SUSPEND;
-            else if (((int) (Object) version) >= 3){
+            else if ((int)version >= 3){
                 // Versions above 6 use the metabase compatibility layer, so access to it is
                 // verified first.
-                if ((((int) (Object) version) > 6) && !OperatingSystemInfo.ValidateIIS7MetabaseAccess()){
+                if (version > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess()){
                     Result = ErrorCodes.ERROR_INSTALL_FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
                     Message = Resources.GetString("VistaIIS7MetabaseAccessFailure");

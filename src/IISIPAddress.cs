@@ -44,8 +44,8 @@ using System;
         protected override ErrorCodes Run(){
             Result = ErrorCodes.ERROR_INSTALL_SUSPEND;
             IISVer version = OperatingSystemInfo.GetIISVersion();
-            if ((int)(object)version >= 3){
-                if ((((int) (Object) version) > 6) && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+            if ((int)version >= 3){
+                if (version > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
                 {
                     Result = ErrorCodes.ERROR_INSTALL_FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";

@@ -24,8 +24,8 @@ using System;
             Result = ErrorCodes.SUCCESS;
             IISVer version = OperatingSystemInfo.GetIISVersion();
             if (version == IISVer.NOT_INSTALLED || version == IISVer.VERSION2) Result = ErrorCodes.ERROR_INSTALL_SUSPEND;
-            else if (((int) (Object) version) >= 3){
-                if ((((int) (Object) version) > 6) && !OperatingSystemInfo.ValidateIIS7MetabaseAccess()){
+            else if ((int)version >= 3){
+                if (version > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess()){
                     Result = ErrorCodes.ERROR_INSTALL_FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
                     Message = Resources.GetString("VistaIIS7MetabaseAccessFailure");
