@@ -46,11 +46,11 @@ using System;
                                 Result = ErrorCodes.ERROR_INSTALLFILTER;
                             }
                             if (Result == ErrorCodes.ERROR_INSTALLFILTER){
-                                string ISWEBSITENAME = Arguments.Instance.GetValue(string.Empty, "IISWEBSITENAME");
-                                string PRODUCT_KEY = Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME");
-                                Message = string.Format(Resources.GetString("CheckIISFilters_Message"), ISWEBSITENAME);
-                                ToolTip = string.Format(Resources.GetString("CheckIISFilters_ToolTip"), ISWEBSITENAME, PRODUCT_KEY);
-                                Log.Information += string.Format(Resources.GetString("RESOLUTION_CheckIISFilters"), ISWEBSITENAME, PRODUCT_KEY) + Environment.NewLine;
+                                string websiteName = Arguments.Instance.GetValue(string.Empty, "IISWEBSITENAME");
+                                string productName = Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME");
+                                Message = string.Format(Resources.GetString("CheckIISFilters_Message"), websiteName);
+                                ToolTip = string.Format(Resources.GetString("CheckIISFilters_ToolTip"), websiteName, productName);
+                                Log.Information += string.Format(Resources.GetString("RESOLUTION_CheckIISFilters"), websiteName, productName) + Environment.NewLine;
                                 // Stops after the first filter collection has been reported.
                                 child.Close();
                                 break;}}

@@ -34,20 +34,20 @@ using System;
                 }
                 string virtualDirPath = string.Empty;
                 DirectoryEntry folder = null;
-                string IISWEBSITENAME = Arguments.Instance.GetValue(string.Empty, "IISWEBSITENAME");
+                string websiteName = Arguments.Instance.GetValue(string.Empty, "IISWEBSITENAME");
                 try{
                     folder = new DirectoryEntry(string.Format("IIS://LocalHost/W3SVC/{0}/ROOT", Arguments.Instance.GetValue(string.Empty, "IISWEBSITEID")));
                     // An empty Path property throws, and the catch reports it as a missing folder.
                     virtualDirPath = Environment.ExpandEnvironmentVariables(folder.Properties["Path"][0].ToString());
-                    Log.Information += string.Format(Resources.GetString("LOG_IISDefaultRootDir"), IISWEBSITENAME, virtualDirPath) + Environment.NewLine;
+                    Log.Information += string.Format(Resources.GetString("LOG_IISDefaultRootDir"), websiteName, virtualDirPath) + Environment.NewLine;
                     if (!System.IO.Directory.Exists(virtualDirPath)){
                         Result = ErrorCodes.ERROR_INSTALL_FAILURE;
-                        Message = string.Format(Resources.GetString("CheckIISRootPathExistence_Message"), IISWEBSITENAME);
+                        Message = string.Format(Resources.GetString("CheckIISRootPathExistence_Message"), websiteName);
                         ToolTip = Resources.GetString("CheckIISRootPathExistence_ToolTip");
-                        Log.Information += string.Format(Resources.GetString("RESOLUTION_CheckIISRootPathExistence"), IISWEBSITENAME) + Environment.NewLine;}}
+                        Log.Information += string.Format(Resources.GetString("RESOLUTION_CheckIISRootPathExistence"), websiteName) + Environment.NewLine;}}
                 catch{
                     Result = ErrorCodes.ERROR_INSTALL_FAILURE;
-                    Message = string.Format(Resources.GetString("CheckIISRootPathExistence_Message"), IISWEBSITENAME);
+                    Message = string.Format(Resources.GetString("CheckIISRootPathExistence_Message"), websiteName);
                     ToolTip = Resources.GetString("CheckIISRootPathExistence_ToolTip");
                     Log.Information += Message;}
                 finally{
