@@ -54,7 +54,7 @@ namespace BootStrapper
 			{
 				Result = ErrorCodes.CheckSkipped;
 			}
-			else if(((int)(IISVersion)) >= ((int)(IISVer.IIS5)))
+			else if(IISVersion >= IISVer.IIS5)
 			{
 				//Get the Autodesk Data Management virtual directory name that should've been used.
 				string ADMVirtDir = (Utility.Arguments.GetValue(IniUtil.MSDESECTION,"AUTODESKVIRTUALDIR"));

@@ -19,7 +19,7 @@ namespace BootStrapper
 			Utility.LogMessage(Resources.GetString("Information"), true);
 
 			IISVer iisVersion = IISVersion;
-            if (iisVersion == IISVer.IIS_10 || (int)iisVersion == (int)IISVer.IIS_20WIN2K)
+            if (iisVersion == IISVer.IIS_10 || iisVersion == IISVer.IIS_20WIN2K)
             {
                 Result = ErrorCodes.PMP_ERROR_IISVER_NOTSUPPORTED;
             }
