@@ -43,12 +43,12 @@ namespace BootStrapper
 
 		protected override ErrorCodes Run()
 		{
-			IISVer IISVersion;
-			IISVersion = this.IISVersion;
+			IISVer iisVersion;
+			iisVersion = this.IISVersion;
 
 			// This check is skipped when run on IIS 3 or IIS 4
 
-			if((IISVer.IIS3) == IISVersion || (IISVer.IIS4 == IISVersion))
+			if((IISVer.IIS3) == iisVersion || (IISVer.IIS4 == iisVersion))
 			{
 				return ErrorCodes.CheckSkipped;
 			}

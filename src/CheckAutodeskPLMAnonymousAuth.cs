@@ -46,15 +46,15 @@ namespace BootStrapper
 			// Starts as success; each failing branch below sets CheckFailed itself.
 			Result = ErrorCodes.Success;
 			Utility.LogMessage(Resources.GetString("Information"),true);
-			IISVer IISVersion;
-			IISVersion = this.IISVersion;
+			IISVer iisVersion;
+			iisVersion = this.IISVersion;
 
 			//Do not validate anything if IIS version is 3 or 4.
-			if((IISVer.IIS3) == IISVersion || (IISVer.IIS4 == IISVersion)) //no test if IIS 3 or 4
+			if((IISVer.IIS3) == iisVersion || (IISVer.IIS4 == iisVersion)) //no test if IIS 3 or 4
 			{
 				Result = ErrorCodes.CheckSkipped;
 			}
-			else if(IISVersion >= IISVer.IIS5)
+			else if(iisVersion >= IISVer.IIS5)
 			{
 				//Get the Autodesk Data Management virtual directory name that should've been used.
 				string ADMVirtDir = (Utility.Arguments.GetValue(IniUtil.MSDESECTION,"AUTODESKVIRTUALDIR"));
