@@ -51,9 +51,9 @@ namespace BootStrapper
 		protected override ErrorCodes Run()
 		{
 			// Hosts with no IIS, or only the minimal IIS level, skip the check.
-			IISVer OSVer = OperatingSystemInfo.GetIISVersion();
+			IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
 
-			if(OSVer == IISVer.IISNONE || OSVer == IISVer.IISMIN)
+			if(iisVersion == IISVer.IISNONE || iisVersion == IISVer.IISMIN)
 			{
 				return ErrorCodes.FUNCTION_NOT_CALLED;
 			}
