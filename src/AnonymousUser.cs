@@ -83,9 +83,9 @@ namespace BootStrapper
 
                         Log.Information = String.Format( Resources.GetString( "LOG_AnonymousUserFound" ), anonymousUser);
 
-						object nEntries = user.Properties["UserFlags"][0];
+						object userFlags = user.Properties["UserFlags"][0];
 						user.Close();
-						int userFlagsValue = (int)nEntries;
+						int userFlagsValue = (int)userFlags;
 					
 						// UF_ACCOUNTDISABLE bit; e.g. flags 0x0202 contain it, so the account
 						// counts as disabled.
