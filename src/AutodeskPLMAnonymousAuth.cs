@@ -79,10 +79,10 @@ namespace BootStrapper
                     Log.Information = string.Format("IIS://LocalHost/W3SVC/{0}/ROOT/{1} properties -", Arguments.Instance.GetValue(string.Empty, "IISWEBSITEID"), strAutodeskVirDir);
                     LogProperties(webroot);
                     var strIISWebSiteName = Arguments.Instance.GetValue(string.Empty, "IISWEBSITENAME");
-                    int accessFlag = (int)webroot.Properties["AuthFlags"][0];
+                    int authFlags = (int)webroot.Properties["AuthFlags"][0];
                     // Bit 1 of AuthFlags is anonymous authentication. If that bit is clear, the
                     // check fails before the account is examined.
-                    if ((accessFlag & 1) == 0)
+                    if ((authFlags & 1) == 0)
                     {
                         Result = BSFrame.ErrorCodes.INSTALL_FAILED;
                         Message = string.Format(Resources.GetString("CheckIISAnonymousAuth_Message"), strIISWebSiteName);
