@@ -51,9 +51,9 @@ namespace BootStrapper
 		protected override ErrorCodes Run()
 		{
 			// Hosts with no IIS, or only the minimal IIS level, skip the check.
-			IISVer OSVer = OperatingSystemInfo.GetIISVersion();
+			IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
 
-			if(OSVer == IISVer.IISNONE || OSVer == IISVer.IISMIN)
+			if(iisVersion == IISVer.IISNONE || iisVersion == IISVer.IISMIN)
 			{
 				return ErrorCodes.FUNCTION_NOT_CALLED;
 			}
@@ -83,9 +83,9 @@ namespace BootStrapper
 
                         Log.Information = String.Format( Resources.GetString( "LOG_AnonymousUserFound" ), anonymousUser);
 
-						object nEntries = user.Properties["UserFlags"][0];
+						object userFlags = user.Properties["UserFlags"][0];
 						user.Close();
-						int userFlagsValue = (int)nEntries;
+						int userFlagsValue = (int)userFlags;
 					
 						// UF_ACCOUNTDISABLE bit; e.g. flags 0x0202 contain it, so the account
 						// counts as disabled.

@@ -298,18 +298,18 @@ namespace BootStrapper
             Result = ErrorCodes.SUCCESS;
 
             DirectoryEntry directoryItem = null;
-            IISVer imisVersion = OperatingSystemInfo.GetIISVersion();
+            IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
 
             //Check if IIS is installed.
-            if (imisVersion == IISVer.IIS_ISNT_INSTALLED || imisVersion == IISVer.IIS_ISNT_ENABLED)
+            if (iisVersion == IISVer.IIS_ISNT_INSTALLED || iisVersion == IISVer.IIS_ISNT_ENABLED)
             {
                 Result = ErrorCodes.IIS_ISNT_INSTALLED;
             }
-            else if (imisVersion >= IISVer.IIS5)
+            else if (iisVersion >= IISVer.IIS5)
             {
                 // Versions above IIS 6 are read through metabase compatibility, so a failed access
                 // check ends the check with the specific help page.
-                if (imisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+                if (iisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
                 {
                     Result = ErrorCodes.FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
@@ -397,15 +397,15 @@ namespace BootStrapper
             bool existingWebsite = false;
 
             DirectoryEntry rootItem = null;
-            IISVer imisVersion = OperatingSystemInfo.GetIISVersion();
+            IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
             //Check if IIS is installed.
-            if (imisVersion == IISVer.IIS_ISNT_INSTALLED || imisVersion == IISVer.IIS_ISNT_ENABLED)
+            if (iisVersion == IISVer.IIS_ISNT_INSTALLED || iisVersion == IISVer.IIS_ISNT_ENABLED)
             {
                 Result = ErrorCodes.IIS_ISNT_INSTALLED;
             }
-            else if (imisVersion >= IISVer.IIS5)
+            else if (iisVersion >= IISVer.IIS5)
             {
-                if (imisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+                if (iisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
                 {
                     Result = ErrorCodes.FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
@@ -498,13 +498,13 @@ namespace BootStrapper
                     ToolTip = string.Format(Resources.GetString("CheckIISAutodeskDMMissing_ToolTip"), vdirName, Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"));
                     Log.Information += string.Format(Resources.GetString("RESOLUTION_CheckIISAutodeskDMMissing"), vdirName, Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"));
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     ErrorLogItem error = new ErrorLogItem();
                     error.Title = Resources.GetString("Exception");
-                    error.Message = ex2.Message;
-                    error.Trace = ex2.StackTrace;
-                    Log.Information += ex2.Message;
+                    error.Message = ex.Message;
+                    error.Trace = ex.StackTrace;
+                    Log.Information += ex.Message;
                     LogUtil.Instance.WriteMessage(error);
                 }
                 finally
@@ -547,15 +547,15 @@ namespace BootStrapper
             Result = ErrorCodes.SUCCESS;
 
             DirectoryEntry rootItem = null;
-            IISVer imisVersion = OperatingSystemInfo.GetIISVersion();
+            IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
             //Check if IIS is installed.
-            if (imisVersion == IISVer.IIS_ISNT_INSTALLED || imisVersion == IISVer.IIS_ISNT_ENABLED)
+            if (iisVersion == IISVer.IIS_ISNT_INSTALLED || iisVersion == IISVer.IIS_ISNT_ENABLED)
             {
                 Result = ErrorCodes.IIS_ISNT_INSTALLED;
             }
-            else if (imisVersion >= IISVer.IIS5)
+            else if (iisVersion >= IISVer.IIS5)
             {
-                if (imisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+                if (iisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
                 {
                     Result = ErrorCodes.FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
@@ -572,7 +572,7 @@ namespace BootStrapper
                 }
 
                 string vdirName = Arguments.Instance.GetValue("MSDE", "AUTODESKVIRTUALDIR");
-                string productName = Arguments.Instance.GetValue(string.Empty, "IISWEBSITENAME");
+                string websiteName = Arguments.Instance.GetValue(string.Empty, "IISWEBSITENAME");
                 if (null == vdirName || 0 == vdirName.Length)
                     vdirName = "AutodeskDM";
 
@@ -584,7 +584,7 @@ namespace BootStrapper
                     if (rootItem != null && rootItem.NativeObject != null && rootItem.Properties.Count > 0) 
                     {
                             Result = ErrorCodes.FAILURE;
-                            Message = string.Format(Resources.GetString("CheckIISAutodeskPLMExistence_Message"), vdirName, productName);
+                            Message = string.Format(Resources.GetString("CheckIISAutodeskPLMExistence_Message"), vdirName, websiteName);
                             ToolTip = string.Format(Resources.GetString("CheckIISAutodeskPLMExistence_ToolTip"), vdirName, Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"));
                             Log.Information += string.Format(Resources.GetString("RESOLUTION_CheckIISAutodeskPLMExistence"), vdirName, Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"));
                     }
@@ -592,13 +592,13 @@ namespace BootStrapper
                 catch (COMException)
                 {
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     ErrorLogItem error = new ErrorLogItem();
                     error.Title = Resources.GetString("Exception");
-                    error.Message = ex2.Message;
-                    error.Trace = ex2.StackTrace;
-                    Log.Information += ex2.Message;
+                    error.Message = ex.Message;
+                    error.Trace = ex.StackTrace;
+                    Log.Information += ex.Message;
                     LogUtil.Instance.WriteMessage(error);
                 }
                 finally
@@ -642,9 +642,9 @@ namespace BootStrapper
             Log.Information = string.Empty;
             Result = ErrorCodes.SUCCESS;
 
-            IISVer imisVersion = OperatingSystemInfo.GetIISVersion();
+            IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
             //Check if IIS is installed.
-            if (imisVersion == IISVer.IIS_ISNT_INSTALLED || imisVersion == IISVer.IIS_ISNT_ENABLED)
+            if (iisVersion == IISVer.IIS_ISNT_INSTALLED || iisVersion == IISVer.IIS_ISNT_ENABLED)
             {
                 Result = ErrorCodes.IIS_ISNT_INSTALLED;
                 return Result;
@@ -653,7 +653,7 @@ namespace BootStrapper
             // Every IIS version above IIS 6 needs metabase access through DirectoryEntry; without
             // it the ConnectionTimeout read below cannot succeed, so the check stops early with a
             // specific help page.
-            if(imisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+            if(iisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
             {
                 Result = ErrorCodes.FAILURE;
                 HelpKeyword = "HELPID_VistaIIS7.htm";
@@ -707,13 +707,11 @@ namespace BootStrapper
             DirectoryEntry Dir = new DirectoryEntry(metabasePath);
             PropertyValueCollection propertyValue = Dir.Properties[propertyName];
             string strOldValue = propertyValue.Value.ToString();
-            string strNewVal = newValue as string;
-            object dirVal = strNewVal;
             // The property is cleared before adding the new value so the collection ends up
             // holding exactly one entry; adding without clearing would leave the old value
             // alongside the new one.
             propertyValue.Clear();
-            propertyValue.Add(dirVal);
+            propertyValue.Add(newValue);
             // Nothing is written to the metabase until CommitChanges; if it throws, the catch
             // below overwrites the result and message set by Run.
             Dir.CommitChanges();
@@ -790,16 +788,16 @@ namespace BootStrapper
             Result = ErrorCodes.SUCCESS;
 
             //Check if IIS has been installed and user is running administrator
-            IISVer imisVersion = OperatingSystemInfo.GetIISVersion();
+            IISVer iisVersion = OperatingSystemInfo.GetIISVersion();
 
             //Check if IIS is installed.
-            if (imisVersion == IISVer.IIS_ISNT_INSTALLED || imisVersion == IISVer.IIS_ISNT_ENABLED)
+            if (iisVersion == IISVer.IIS_ISNT_INSTALLED || iisVersion == IISVer.IIS_ISNT_ENABLED)
             {
                 Result = ErrorCodes.IIS_ISNT_INSTALLED;
             }
-            else if (imisVersion >= IISVer.IIS5)
+            else if (iisVersion >= IISVer.IIS5)
             {
-                if (imisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
+                if (iisVersion > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess())
                 {
                     Result = ErrorCodes.FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
@@ -818,8 +816,8 @@ namespace BootStrapper
                     return Result;
                 }
 
-                string strServerDefine = string.Empty;
-                Boolean bFindServerHeader = false;
+                string strServer = string.Empty;
+                Boolean bSuccessfulResp = false;
                 HttpWebResponse resp = null;
 
                 // Make url like "https://localhost:6060/" and "http://localhost:6060/"
@@ -859,7 +857,7 @@ namespace BootStrapper
                     Log.Information += "\t Server=" + resp.Server + Environment.NewLine;
                     Log.Information += "\t StatusCode=" + resp.StatusCode + Environment.NewLine;
 
-                    strServerDefine = resp.Server;
+                    strServer = resp.Server;
                     // Found (302) counts as a valid answer together with the 2xx codes and
                     // Continue; any other status still lets the Server header be inspected below.
                     if (resp.StatusCode == HttpStatusCode.Accepted ||
@@ -870,7 +868,7 @@ namespace BootStrapper
                         resp.StatusCode == HttpStatusCode.PartialContent ||
                         resp.StatusCode == HttpStatusCode.OK)
                     {
-                        bFindServerHeader = true;
+                        bSuccessfulResp = true;
                     }
                     resp.Close();
                 }
@@ -886,28 +884,28 @@ namespace BootStrapper
                         resp = we.Response as HttpWebResponse;
                         if (resp != null)
                         {
-                            strServerDefine = resp.Server;
+                            strServer = resp.Server;
                             resp.Close();
                         }
                     }
                 }
 
                 // No response or no Server header means nothing answered on the port.
-                if (resp == null || strServerDefine == null || strServerDefine.Length == 0)
+                if (resp == null || strServer == null || strServer.Length == 0)
                 {
                     Result = ErrorCodes.FAILURE;
                     Message = string.Format(Resources.GetString("CheckIISDefaultPort_IIS_Message"), DefaultPort);
                     ToolTip = string.Format(Resources.GetString("CheckIISDefaultPort_IIS_ToolTip"), m_strIISWebsiteName, DefaultPort);
                     Log.Information += string.Format(Resources.GetString("RESOLUTION_IISNotResponding"), m_strIISWebsiteName, DefaultPort) + Environment.NewLine;
                 }
-                else if (strServerDefine.ToUpper().IndexOf("IIS") < 0)
+                else if (strServer.ToUpper().IndexOf("IIS") < 0)
                 {
                     Result = ErrorCodes.FAILURE;
                     Message = Resources.GetString("CheckIISDefaultPort_NOIIS_Message");
                     ToolTip = Resources.GetString("CheckIISDefaultPort_NOIIS_ToolTip");
                     Log.Information += string.Format(Resources.GetString("RESOLUTION_DifferentWebServer"), m_nPort.ToString(), Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME"), m_strIISWebsiteName) + Environment.NewLine;
                 }
-                else if (bFindServerHeader == false)
+                else if (bSuccessfulResp == false)
                 {
                     Result = ErrorCodes.DATAPROVISIONING_FAILED;
                     Message = Resources.GetString("CheckIISDefaultPort_BadResp_Message");

@@ -22,10 +22,10 @@ using System;
             Result = ErrorCodes.SUCCESS;
             IISVer version = OperatingSystemInfo.GetIISVersion();
             if (version == IISVer.NOT_INSTALLED || version == IISVer.VERSION2) Result = ErrorCodes.ERROR_INSTALL_SUSPEND;
-            else if (((int) (Object) version) >= 3){
+            else if ((int)version >= 3){
                 // Versions above 6 use the metabase compatibility layer, so access to it is
                 // verified first.
-                if ((((int) (Object) version) > 6) && !OperatingSystemInfo.ValidateIIS7MetabaseAccess()){
+                if (version > IISVer.IIS6 && !OperatingSystemInfo.ValidateIIS7MetabaseAccess()){
                     Result = ErrorCodes.ERROR_INSTALL_FAILURE;
                     HelpKeyword = "HELPID_VistaIIS7.htm";
                     Message = Resources.GetString("VistaIIS7MetabaseAccessFailure");
@@ -46,11 +46,11 @@ using System;
                                 Result = ErrorCodes.ERROR_INSTALLFILTER;
                             }
                             if (Result == ErrorCodes.ERROR_INSTALLFILTER){
-                                string ISWEBSITENAME = Arguments.Instance.GetValue(string.Empty, "IISWEBSITENAME");
-                                string PRODUCT_KEY = Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME");
-                                Message = string.Format(Resources.GetString("CheckIISFilters_Message"), ISWEBSITENAME);
-                                ToolTip = string.Format(Resources.GetString("CheckIISFilters_ToolTip"), ISWEBSITENAME, PRODUCT_KEY);
-                                Log.Information += string.Format(Resources.GetString("RESOLUTION_CheckIISFilters"), ISWEBSITENAME, PRODUCT_KEY) + Environment.NewLine;
+                                string websiteName = Arguments.Instance.GetValue(string.Empty, "IISWEBSITENAME");
+                                string productName = Arguments.Instance.GetValue("SETUP", "PRODUCT_NAME");
+                                Message = string.Format(Resources.GetString("CheckIISFilters_Message"), websiteName);
+                                ToolTip = string.Format(Resources.GetString("CheckIISFilters_ToolTip"), websiteName, productName);
+                                Log.Information += string.Format(Resources.GetString("RESOLUTION_CheckIISFilters"), websiteName, productName) + Environment.NewLine;
                                 // Stops after the first filter collection has been reported.
                                 child.Close();
                                 break;}}
