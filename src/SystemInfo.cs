@@ -25,23 +25,23 @@ namespace BootStrapper
 
 			ManagementClass processorClass = new ManagementClass("Win32_Processor");
 			string format = Resources.GetString("ProcessorInfo");
-			foreach (ManagementObject queryAdapter in processorClass.GetInstances())
+			foreach (ManagementObject processor in processorClass.GetInstances())
 			{
 				Log.Information += String.Format(format, ++count) + Environment.NewLine;
-				if (queryAdapter["Name"] != null)
+				if (processor["Name"] != null)
 				{
 					Log.Information += String.Format("\tName:\t\t{0}", 
-						queryAdapter["Name"].ToString()) + Environment.NewLine;
+						processor["Name"].ToString()) + Environment.NewLine;
 				}
-				if (queryAdapter["Caption"] != null)
+				if (processor["Caption"] != null)
 				{
 					Log.Information += String.Format("\tCaption:\t\t{0}", 
-						queryAdapter["Caption"].ToString()) + Environment.NewLine;
+						processor["Caption"].ToString()) + Environment.NewLine;
 				}
-				if (queryAdapter["Architecture"] != null)
+				if (processor["Architecture"] != null)
 				{
 					// Architecture codes not listed here are logged as Unknown.
-					switch (int.Parse(queryAdapter["Architecture"].ToString()))
+					switch (int.Parse(processor["Architecture"].ToString()))
 					{
 						case 0:
 							Log.Information += "\tArchitecture:\t\tx86" + Environment.NewLine;
@@ -66,25 +66,25 @@ namespace BootStrapper
 							break;
 					}
 				}
-				if (queryAdapter["CurrentClockSpeed"] != null)
+				if (processor["CurrentClockSpeed"] != null)
 				{
 					Log.Information += String.Format("\tClock Speed:\t\t{0}MHz", 
-						queryAdapter["CurrentClockSpeed"].ToString()) + Environment.NewLine;
+						processor["CurrentClockSpeed"].ToString()) + Environment.NewLine;
 				}
-				if (queryAdapter["ExtClock"] != null)
+				if (processor["ExtClock"] != null)
 				{
 					Log.Information += String.Format("\tExternal Clock:\t\t{0}MHz", 
-						queryAdapter["ExtClock"].ToString()) + Environment.NewLine;
+						processor["ExtClock"].ToString()) + Environment.NewLine;
 				}
-				if (queryAdapter["MaxClockSpeed"] != null)
+				if (processor["MaxClockSpeed"] != null)
 				{
 					Log.Information += String.Format("\tMax Clock:\t\t{0}MHz", 
-						queryAdapter["MaxClockSpeed"].ToString()) + Environment.NewLine;
+						processor["MaxClockSpeed"].ToString()) + Environment.NewLine;
 				}
-				if (queryAdapter["Family"] != null)
+				if (processor["Family"] != null)
 				{
 					// Family codes not listed here are logged as the raw number.
-					switch (int.Parse(queryAdapter["Family"].ToString()))
+					switch (int.Parse(processor["Family"].ToString()))
 					{
 						case 3:
 						case 4:
@@ -153,12 +153,12 @@ namespace BootStrapper
 							Log.Information += "\tFamily:\t\tAMD Opteron Family" + Environment.NewLine;
 							break;
 						default:
-							Log.Information += "\tFamily:\t\t" + queryAdapter["Family"].ToString() + Environment.NewLine;
+							Log.Information += "\tFamily:\t\t" + processor["Family"].ToString() + Environment.NewLine;
 							break;
 					}
 				}
 				// Each WMI object is disposed as soon as its properties are logged.
-				queryAdapter.Dispose();
+				processor.Dispose();
 			}
 			
 
@@ -166,58 +166,58 @@ namespace BootStrapper
 			count = 0;
 			ManagementClass memoryClass = new ManagementClass("Win32_PhysicalMemory");
 			format = Resources.GetString("PhysicalMemoryInfo");
-			foreach (ManagementObject queryAdapter in memoryClass.GetInstances())
+			foreach (ManagementObject memory in memoryClass.GetInstances())
 			{
 				Log.Information += String.Format(format, ++count) + Environment.NewLine;
-				if (queryAdapter["Capacity"] != null)
+				if (memory["Capacity"] != null)
 				{
 					// Capacity is reported per memory module, in bytes.
-					Log.Information += String.Format("\tCapacity:\t\t{0} Bytes", queryAdapter["Capacity"].ToString()) + Environment.NewLine;
+					Log.Information += String.Format("\tCapacity:\t\t{0} Bytes", memory["Capacity"].ToString()) + Environment.NewLine;
 				}
-				queryAdapter.Dispose();
+				memory.Dispose();
 			}
 
 			count = 0;
 			ManagementClass diskClass = new ManagementClass("Win32_DiskDrive");
 			format = Resources.GetString("DiskDriveInfo");
-            foreach (ManagementObject queryAdapter in diskClass.GetInstances())
+            foreach (ManagementObject disk in diskClass.GetInstances())
 			{
 				// The heading gets no newline here, so the first property follows on the same line
 				// unless the resource string ends with one.
 				this.Log.Information += String.Format(format, ++count);
-				if (queryAdapter["Partitions"] != null)
+				if (disk["Partitions"] != null)
 				{
-					Log.Information += String.Format("\tPartitions:\t\t{0}", queryAdapter["Partitions"].ToString()) + Environment.NewLine;
+					Log.Information += String.Format("\tPartitions:\t\t{0}", disk["Partitions"].ToString()) + Environment.NewLine;
 				}
-				if (queryAdapter["Size"] != null)
+				if (disk["Size"] != null)
 				{
-					Log.Information += String.Format("\tTotal Size:\t\t{0} Bytes", queryAdapter["Size"].ToString()) + Environment.NewLine;
+					Log.Information += String.Format("\tTotal Size:\t\t{0} Bytes", disk["Size"].ToString()) + Environment.NewLine;
 				}
-				queryAdapter.Dispose();
+				disk.Dispose();
 			}
 
 			count = 0;
 			ManagementClass logicalDiskClass = new ManagementClass("Win32_LogicalDisk");
 			format = Resources.GetString("LogicalDiskInfo");
-			foreach(ManagementObject queryAdapter in logicalDiskClass.GetInstances())
+			foreach(ManagementObject logicalDisk in logicalDiskClass.GetInstances())
 			{
 				this.Log.Information += String.Format(format, ++count);
-				if (queryAdapter["Name"] != null)
+				if (logicalDisk["Name"] != null)
 				{
-					Log.Information += String.Format("\tName:\t\t{0}", queryAdapter["Name"].ToString()) + Environment.NewLine;
+					Log.Information += String.Format("\tName:\t\t{0}", logicalDisk["Name"].ToString()) + Environment.NewLine;
 				}
-				if (queryAdapter["FileSystem"] != null)
+				if (logicalDisk["FileSystem"] != null)
 				{
-					Log.Information += String.Format("\tFile System:\t\t{0}", queryAdapter["FileSystem"].ToString()) 
+					Log.Information += String.Format("\tFile System:\t\t{0}", logicalDisk["FileSystem"].ToString()) 
 						+ Environment.NewLine;
 				}
-				if (queryAdapter["FreeSpace"] != null)
+				if (logicalDisk["FreeSpace"] != null)
 				{
 					// FreeSpace can be null, for example for a drive with no media, and is then
 					// skipped.
-					Log.Information += String.Format("\tFree Space:\t\t{0} Bytes", queryAdapter["FreeSpace"].ToString()) + Environment.NewLine;
+					Log.Information += String.Format("\tFree Space:\t\t{0} Bytes", logicalDisk["FreeSpace"].ToString()) + Environment.NewLine;
 				}
-				queryAdapter.Dispose();
+				logicalDisk.Dispose();
 			}
 
 		}
