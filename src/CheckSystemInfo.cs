@@ -243,7 +243,7 @@ namespace BootStrapper
 		/// </summary>
 		protected override ErrorCodes Run()
 		{
-			this.Result = (ErrorCodes)ErrorCodes.NONE;
+			this.Result = ErrorCodes.NONE;
 
 			Utility.LogMessage(Resources.GetString("Information"), true);
 
@@ -258,7 +258,7 @@ namespace BootStrapper
 				Utility.LogMessage(e.StackTrace);
 
 				// Set the Failed Result
-				this.Result = (ErrorCodes)ErrorCodes.FAILED;
+				this.Result = ErrorCodes.FAILED;
 			}
 
 			// Blank line separates this section from the next entry in the log.
