@@ -56,16 +56,16 @@ namespace BootStrapper
                 if (!isRebootNeeded)
                 {
                     // Check if FileRenameOperations key exists.
-                    RegistryKey regKey1 = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Control\Session Manager\FileRenameOperations");
+                    RegistryKey fileRenameKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Control\Session Manager\FileRenameOperations");
 
-                    if (regKey1 == null)
+                    if (fileRenameKey == null)
                     {
                         // Reached only when neither earlier source found a pending reboot; a
                         // missing key means none is pending.
                         return false;
                     }
 
-                    String[] actValues = regKey1.GetValueNames();
+                    String[] actValues = fileRenameKey.GetValueNames();
 
                     // Check if FileRenameOperations has any entries
                     if ((actValues != null) && (actValues.Length > 0))
