@@ -18,7 +18,6 @@ using System;
         protected override ErrorCodes Run(){
             Result = ErrorCodes.ERROR_INSTALL_FAILURE;
             string property = "VersionString";
-            new System.Text.StringBuilder(0, 1024);
             int valueLength = 1024;
             // 1024-char ANSI buffer for the version string. It is freed before returning.
             IntPtr ptrValue = Marshal.StringToHGlobalAnsi(new string('\0', valueLength));
