@@ -28,8 +28,8 @@ using System;
             try{
                 // The list is "productCode#minVersion;..." and the version part is optional. If
                 // the argument is missing, the call throws and the result stays failed.
-                string[] arrAcadPatches = Arguments.Instance.GetValue("BOOTSTRAP", "INVENTOR_PATCH").Split(';');
-                foreach (string strPatch in arrAcadPatches){
+                string[] arrPatches = Arguments.Instance.GetValue("BOOTSTRAP", "INVENTOR_PATCH").Split(';');
+                foreach (string strPatch in arrPatches){
                     string[] kv = strPatch.Split('#');
                     // On return, ptrValueLength holds the version string length, which the next
                     // line reads, so each product is given the full buffer length again.

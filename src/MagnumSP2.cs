@@ -27,8 +27,8 @@ using System;
             try{
                 // Entries are "productCode#minVersion" joined by ';'. A missing argument throws,
                 // and the result stays failed.
-                string[] arrAcadPatches = Arguments.Instance.GetValue("BOOTSTRAP", "MAGNUM_PATCH").Split(';');
-                foreach (string strPatch in arrAcadPatches){
+                string[] arrPatches = Arguments.Instance.GetValue("BOOTSTRAP", "MAGNUM_PATCH").Split(';');
+                foreach (string strPatch in arrPatches){
                     string[] kv = strPatch.Split('#');
                     // ptrValueLength is overwritten with the returned length, so each entry is
                     // given the full buffer length again.
