@@ -65,12 +65,12 @@ namespace BootStrapper
                 XmlNodeList attrValues = configFile.SelectNodes("configuration/connectivity.core/logging/add[@key='basefilename']/@value");
                 // Item(0) is null when the key is absent, so the Value access throws and the catch
                 // returns empty.
-                string m_logBaseFileName = attrValues.Item(0).Value;
+                string strLogBaseFileName = attrValues.Item(0).Value;
 
                 attrValues = configFile.SelectNodes("configuration/connectivity.core/logging/add[@key='logfileextension']/@value");
-                string m_logFileExtn = attrValues.Item(0).Value;
+                string strLogFileExtn = attrValues.Item(0).Value;
 
-                strCoreLogFilePath = m_logBaseFileName + "*" + m_logFileExtn;
+                strCoreLogFilePath = strLogBaseFileName + "*" + strLogFileExtn;
             }
             catch
             {
