@@ -22,12 +22,12 @@ namespace BootStrapper
 			// An empty or missing version is logged and the check still passes.
 			if (strIEVer != null && strIEVer.Length > 0)
 			{
-				string[] strArray = strIEVer.Split(".".ToCharArray());
-				if (strArray != null)
+				string[] arrIEVerParts = strIEVer.Split(".".ToCharArray());
+				if (arrIEVerParts != null)
 				{
                     // Only the major part is compared, so "5.5.x" fails and "6.0.x" passes. A
                     // non-numeric major part throws and is not caught here.
-                    if (int.Parse(strArray[0]) < 6)
+                    if (int.Parse(arrIEVerParts[0]) < 6)
 					{
                         Result = ErrorCodes.PMP_ERROR_IEVER_NOTSUPPORTED;
                         Message = Resources.GetString("CheckIEVersion_Message");
