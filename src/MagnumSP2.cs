@@ -18,7 +18,6 @@ using System;
         protected override ErrorCodes Run(){
             Result = ErrorCodes.ERROR_INSTALL_FAILURE;
             string property = "VersionString";
-            new System.Text.StringBuilder(0, 1024);
             int valueLength = 1024;
             // 1024-char ANSI buffer for the version string. It is freed before returning.
             IntPtr ptrValue = Marshal.StringToHGlobalAnsi(new string('\0', valueLength));
@@ -28,8 +27,8 @@ using System;
             try{
                 // Entries are "productCode#minVersion" joined by ';'. A missing argument throws,
                 // and the result stays failed.
-                string[] arrAcadPatches = Arguments.Instance.GetValue("BOOTSTRAP", "MAGNUM_PATCH").Split(';');
-                foreach (string strPatch in arrAcadPatches){
+                string[] arrPatches = Arguments.Instance.GetValue("BOOTSTRAP", "MAGNUM_PATCH").Split(';');
+                foreach (string strPatch in arrPatches){
                     string[] kv = strPatch.Split('#');
                     // ptrValueLength is overwritten with the returned length, so each entry is
                     // given the full buffer length again.
