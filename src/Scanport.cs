@@ -36,7 +36,7 @@ namespace BootStrapper
             if (OperatingSystemInfo.GetIISVersion() >= IISVer.IIS6)
                 return Result;
 
-            String serverPort = String.Empty;
+            String serverHeader = String.Empty;
             TcpClient client = new TcpClient();
             HttpWebResponse response = null;
 
@@ -56,7 +56,7 @@ namespace BootStrapper
                 // this port.
                 request.AllowAutoRedirect = false;
                 response = (HttpWebResponse)request.GetResponse();
-                serverPort = response.Server;
+                serverHeader = response.Server;
             }
             catch (System.Net.Sockets.SocketException)
             {
@@ -75,7 +75,7 @@ namespace BootStrapper
                     response = webex.Response as System.Net.HttpWebResponse;
                     if (response != null)
                     {
-                        serverPort = response.Server;
+                        serverHeader = response.Server;
                     }
                 }
             }
@@ -91,11 +91,11 @@ namespace BootStrapper
             }
 
             // Check if we got an EdmWs response
-            if (serverPort != string.Empty)
+            if (serverHeader != string.Empty)
             {
                 // A Server header containing EDMWS, in any case, means the port is held by a
                 // compatible server.
-                if(serverPort.ToUpper().IndexOf("EDMWS") >= 0)
+                if(serverHeader.ToUpper().IndexOf("EDMWS") >= 0)
                     Result = ErrorCodes.SUCCESS;
             }
 
