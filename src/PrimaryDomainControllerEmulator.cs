@@ -51,8 +51,8 @@ namespace BootStrapper
                 namingContext.Dispose();
                 rootDSE.Dispose();
 
-                ActiveDs.ADSystemInfo domainName = new ActiveDs.ADSystemInfoClass();
-                String bootStrapperServerName = Environment.MachineName + "." + domainName.DomainDNSName;
+                ActiveDs.ADSystemInfo adSysInfo = new ActiveDs.ADSystemInfoClass();
+                String bootStrapperServerName = Environment.MachineName + "." + adSysInfo.DomainDNSName;
 
                 // The FQDN is built as MachineName plus the domain DNS name and compared without
                 // regard to case, e.g. "srv1.corp.local" matches "SRV1.CORP.LOCAL".
