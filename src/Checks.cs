@@ -627,9 +627,9 @@ namespace BootStrapper
 					{
 						StringBuilder sbList = new StringBuilder("ByPassList=");
 						// Each bypass entry goes on its own line after the "ByPassList=" label.
-						foreach(string m_strUrl in wpDefault.BypassList)
+						foreach(string strUrl in wpDefault.BypassList)
 						{
-							sbList.Append(" " + m_strUrl + Environment.NewLine);
+							sbList.Append(" " + strUrl + Environment.NewLine);
 						}
 						Log.Information += sbList.ToString();
 					}
