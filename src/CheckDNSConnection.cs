@@ -41,9 +41,9 @@ namespace BootStrapper
 				}
 
                 Utility.LogMessage(string.Format(Resources.GetString("LOG_HostIPAddressesFromDNS"), Dns.GetHostName()), false);
-				foreach(IPAddress strIPAddress in ipInfo.AddressList)
+				foreach(IPAddress addr in ipInfo.AddressList)
 				{
-					Utility.LogMessage("\t" + strIPAddress.ToString());
+					Utility.LogMessage("\t" + addr.ToString());
 				}
 
 				// Only the first address is checked. An IPv6 address listed first fails the check,
