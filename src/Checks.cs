@@ -614,7 +614,7 @@ namespace BootStrapper
 			try 
 			{	
 				// Can't use System.Net.GlobalProxySelection.Select.Address as it does not return correct value
-				WebProxy wpDefault = (WebProxy) WebProxy.GetDefaultProxy();
+				WebProxy wpDefault = WebProxy.GetDefaultProxy();
 				// A null Address means no proxy is configured, which is the only success case; any
 				// configured proxy gives a warning, not a failure.
 				if (wpDefault != null && wpDefault.Address != null)
