@@ -875,8 +875,6 @@ namespace BootStrapper
 				proc.StartInfo.RedirectStandardOutput = true; 
 				proc.Start();
 				
-				StreamReader reader = proc.StandardOutput;         
-
 				string info = proc.StandardOutput.ReadToEnd();
 			
 				proc.WaitForExit();
