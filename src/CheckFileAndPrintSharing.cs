@@ -57,7 +57,6 @@ namespace BootStrapper
 
 				proc.Start();
 				StreamReader reader = proc.StandardOutput;
-				reader = proc.StandardOutput;
 				string strOutput = reader.ReadToEnd();
 				proc.WaitForExit();
 
