@@ -1272,7 +1272,7 @@ namespace BootStrapper
                             firewallName = "Windows Firewall";
                         }
                     }
-                    else if ((osType == BSFrame.OS.WINDOWS_XPSP2 && (int)BSFrame.OperatingSystemInfo.GetOSServicePack() > 1) ||
+                    else if ((osType == BSFrame.OS.WINDOWS_XPSP2 && BSFrame.OperatingSystemInfo.GetOSServicePack() > BSFrame.ServicePack.ServicePack1) ||
 							(BSFrame.OperatingSystemInfo.Is64BitWindows() ||
 							osType == BSFrame.OS.WINDOWS_2003))
 					{
