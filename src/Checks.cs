@@ -614,7 +614,7 @@ namespace BootStrapper
 			try 
 			{	
 				// Can't use System.Net.GlobalProxySelection.Select.Address as it does not return correct value
-				WebProxy wpDefault = (WebProxy) WebProxy.GetDefaultProxy();
+				WebProxy wpDefault = WebProxy.GetDefaultProxy();
 				// A null Address means no proxy is configured, which is the only success case; any
 				// configured proxy gives a warning, not a failure.
 				if (wpDefault != null && wpDefault.Address != null)
@@ -627,9 +627,9 @@ namespace BootStrapper
 					{
 						StringBuilder sbList = new StringBuilder("ByPassList=");
 						// Each bypass entry goes on its own line after the "ByPassList=" label.
-						foreach(string m_strUrl in wpDefault.BypassList)
+						foreach(string strUrl in wpDefault.BypassList)
 						{
-							sbList.Append(" " + m_strUrl + Environment.NewLine);
+							sbList.Append(" " + strUrl + Environment.NewLine);
 						}
 						Log.Information += sbList.ToString();
 					}
@@ -875,8 +875,6 @@ namespace BootStrapper
 				proc.StartInfo.RedirectStandardOutput = true; 
 				proc.Start();
 				
-				StreamReader reader = proc.StandardOutput;         
-
 				string info = proc.StandardOutput.ReadToEnd();
 			
 				proc.WaitForExit();
@@ -1274,7 +1272,7 @@ namespace BootStrapper
                             firewallName = "Windows Firewall";
                         }
                     }
-                    else if ((osType == BSFrame.OS.WINDOWS_XPSP2 && (int)BSFrame.OperatingSystemInfo.GetOSServicePack() > 1) ||
+                    else if ((osType == BSFrame.OS.WINDOWS_XPSP2 && BSFrame.OperatingSystemInfo.GetOSServicePack() > BSFrame.ServicePack.ServicePack1) ||
 							(BSFrame.OperatingSystemInfo.Is64BitWindows() ||
 							osType == BSFrame.OS.WINDOWS_2003))
 					{
