@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BootStrapper.Tests
 {
-	public class BuildJobsTests : Host
+	public class SystemJobsTests : Host
 	{
 		private const string SessionManager = @"SYSTEM\CurrentControlSet\Control\Session Manager";
 		private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
