@@ -5,9 +5,9 @@ using Xunit;
 namespace BootStrapper.Tests
 {
 	/// <summary>
-	/// Slips that gave wrong results, each pinned by a test that failed before its mend.
+	/// Results that were once wrong, each pinned by a test.
 	/// </summary>
-	public class SlipsTests : Host
+	public class RegressionTests : Host
 	{
 		[Fact]
 		public void AutodeskPLMWebServiceOnIis5AsksTheSitePort()
