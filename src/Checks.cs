@@ -195,7 +195,7 @@ namespace BootStrapper
 
 			// Are the desired new products the same as what is known, without newer versions or new facilities? If so then success.
 			if (true == ProductListsEqual(knownProducts, newProducts)
-				&& false == NewProductVersionsGreaterThankKVM(knownProducts, newProducts)
+				&& false == NewProductVersionsGreaterThanKVM(knownProducts, newProducts)
 				&& false == AddingNewFacilities( knownFacilities, newFacilities))
 			{
 				// Success needs the same products, no newer version and no facility outside the
@@ -275,7 +275,7 @@ namespace BootStrapper
 		/// <param name="allSystemProducts">Collection of system products.</param>
 		/// <param name="allNewProducts">Collection of new products.</param>
 		/// <returns>True if the version of any of the products is greater than the version that is installed in the KMV, else false.</returns>
-		private bool NewProductVersionsGreaterThankKVM(ArrayList allSystemProducts, ArrayList allNewProducts)
+		private bool NewProductVersionsGreaterThanKVM(ArrayList allSystemProducts, ArrayList allNewProducts)
 		{
 			if (null == allSystemProducts)  {
 				throw new ArgumentNullException("allSystemProducts");
